@@ -96,7 +96,7 @@ public class Extractor : AirshipPart, IInspectable {
     public override bool Place() {
         if (Vector3.Distance(attachedTether.transform.position, connectionTether.transform.position) > attachedTether.rope.maxLength)
             return false;
-        if (playerInteract.RaycastFromCamera(out var hit)) {
+        if (playerInteract.RaycastFromCamera(out RaycastHit hit)) {
             var hitParent = hit.collider.transform;
             if (hitParent.GetComponent<RideableRope>())
                 return false;
