@@ -234,6 +234,7 @@ namespace MIConvexHull
                 }
             }
             double size = Math.Max(Math.Max(max[0] - min[0], max[1] - min[1]), Math.Max(max[2] - min[2], 1e-9));
+            // A tiny fixed jitter keeps exactly coplanar input from making flat cells; cells flat in the given points are dropped.
             double[][] exact = (double[][])p.Clone();
             Random jitter = new Random(1);
             for (int i = 0; i < n; i++)

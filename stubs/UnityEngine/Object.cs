@@ -578,7 +578,8 @@ namespace UnityEngine
             if (value == null) return null;
             if (value is Object o) return map.TryGetValue(o, out object mapped) ? mapped : o;
             Type t = value.GetType();
-            if (t.IsPrimitive || t.IsEnum || value is string || value is Delegate) return value;
+            if (value is Delegate d) return d.Target is Object target && map.TryGetValue(target, out object clone) ? Delegate.CreateDelegate(t, clone, d.Method) : d;
+            if (t.IsPrimitive || t.IsEnum || value is string) return value;
             if (map.TryGetValue(value, out object done)) return done;
             if (value is Array array)
             {
