@@ -105,6 +105,7 @@ public class GameScene
         sky = Root("Sky").AddComponent<AtmosPad>();
         BuildOptions();
         Button("Quit", pause, V(0f, -200f), optionsMenu.Quit);
+        Button("Options", pause, V(0f, 0f), () => optionsMenu.gameObject.SetActive(true));
 
         GameObject menuCamera = Root("Start Menu Camera");
         Camera camera = menuCamera.AddComponent<Camera>();
@@ -117,23 +118,24 @@ public class GameScene
         startMenu.cameraTransformSpeed = 1f;
         startMenu.ResetCamera();
         startMenu.menuLength = -3840f;
+        startMenu.mainMenuIndex = -1;
         startMenu.playerSelectedAnimateSpeed = 1f;
         RectTransform canvas = Canvas(Root("Start Menu Canvas"));
         startMenu.canvas = canvas.GetComponent<Canvas>();
         startMenu.menuMove = Rect("Menus", canvas, Vector2.zero, V(3840f, 2160f));
-        playButton = Button("Play", startMenu.menuMove, V(0f, 400f), startMenu.SpawnSinglePlayer);
-        twoPlayersButton = Button("Two Players", startMenu.menuMove, V(0f, 200f), () => { startMenu.SetMenuIndex(1); startMenu.BeginPairingPlayers(false); });
-        threePlayersButton = Button("Three Players", startMenu.menuMove, V(0f, 0f), () => { startMenu.SetMenuIndex(1); startMenu.BeginPairingPlayers(true); });
+        playButton = Button("Play", startMenu.menuMove, V(-3840f, 400f), startMenu.SpawnSinglePlayer);
+        twoPlayersButton = Button("Two Players", startMenu.menuMove, V(-3840f, 200f), () => { startMenu.SetMenuIndex(0); startMenu.BeginPairingPlayers(false); });
+        threePlayersButton = Button("Three Players", startMenu.menuMove, V(-3840f, 0f), () => { startMenu.SetMenuIndex(0); startMenu.BeginPairingPlayers(true); });
         startMenu.twoPlayersButton = twoPlayersButton.gameObject;
         startMenu.threePlayersButton = threePlayersButton.gameObject;
-        optionsButton = Button("Options", startMenu.menuMove, V(0f, -200f), () => { startMenu.SetMenuIndex(2); startMenu.StartCameraTransformCoroutine(1); });
-        quitButton = Button("Quit", startMenu.menuMove, V(0f, -400f), startMenu.QuitToDesktop);
-        RectTransform playMenu = Rect("Player Select", startMenu.menuMove, V(3840f, 0f), V(3840f, 2160f));
+        optionsButton = Button("Options", startMenu.menuMove, V(-3840f, -200f), () => { startMenu.SetMenuIndex(-2); startMenu.StartCameraTransformCoroutine(1); optionsMenu.gameObject.SetActive(true); });
+        quitButton = Button("Quit", startMenu.menuMove, V(-3840f, -400f), startMenu.QuitToDesktop);
+        RectTransform playMenu = Rect("Player Select", startMenu.menuMove, Vector2.zero, V(3840f, 2160f));
         startMenu.playMenu = playMenu.gameObject.AddComponent<MovingMenu>();
         startMenu.playMenu.menu = Rect("Player Select Menus", playMenu, Vector2.zero, V(3840f, 2160f));
         startMenu.playMenu.menuLength = 2160f;
         startMenu.playMenu.vertical = true;
-        backButton = Button("Back", playMenu, V(0f, -800f), () => { startMenu.StopPairingPlayersEarly(); startMenu.SetMenuIndex(0); });
+        backButton = Button("Back", playMenu, V(0f, -800f), () => { startMenu.StopPairingPlayersEarly(); startMenu.SetMenuIndex(-1); });
         startMenu.playerSelectButtons = new Pigeon.Button[3];
         startMenu.playerSelectButtonTransforms = new RectTransform[3];
         startMenu.playerSelectText = new TextMeshProUGUI[3];
@@ -179,22 +181,23 @@ public class GameScene
             int player = i;
             o.playerButtons[i] = Button("Player " + (i + 1), canvas, V(-1200f + 800f * i, 900f), () => o.SelectPlayer(player));
             RectTransform panel = o.controls[i] = Rect("Player " + (i + 1) + " Controls", canvas, V(3840f, 0f), V(3840f, 1600f));
-            o.cursorSensitivitySliders[i] = Slider("Cursor Sensitivity", panel, V(0f, 600f), 0f, 100f, o.SetCursorSensitivity);
-            o.lookSensitivitySliders[i] = Slider("Look Sensitivity", panel, V(0f, 450f), 0f, 100f, o.SetLookSensitivity);
-            o.zoomSensitivitySliders[i] = Slider("Zoom Sensitivity", panel, V(0f, 300f), 0f, 100f, o.SetZoomSensitivity);
-            o.objectRotationSensitivitySliders[i] = Slider("Object Rotation Sensitivity", panel, V(0f, 150f), 0f, 100f, o.SetObjectRotationSensitivity);
-            o.cursorSizeSliders[i] = Slider("Cursor Size", panel, Vector2.zero, 0f, 1f, o.SetCursorSize);
-            o.cursorColorInnerPickers[i] = Picker("Cursor Inner Color", panel, V(-600f, -400f), o.SetCursorColorInner);
-            o.cursorColorOuterPickers[i] = Picker("Cursor Outer Color", panel, V(600f, -400f), o.SetCursorColorOuter);
+            o.cursorSensitivitySliders[i] = Slider("Cursor Sensitivity", panel, V(0f, 600f), 0f, 100f, o.SetCursorSensitivity, o.SetInfoCursorSensitivity);
+            o.lookSensitivitySliders[i] = Slider("Look Sensitivity", panel, V(0f, 450f), 0f, 100f, o.SetLookSensitivity, o.SetInfoLookSensitivity);
+            o.zoomSensitivitySliders[i] = Slider("Zoom Sensitivity", panel, V(0f, 300f), 0f, 100f, o.SetZoomSensitivity, o.SetInfoZoomSensitivity);
+            o.objectRotationSensitivitySliders[i] = Slider("Object Rotation Sensitivity", panel, V(0f, 150f), 0f, 100f, o.SetObjectRotationSensitivity, o.SetInfoObjectRotationSensitivity);
+            o.cursorSizeSliders[i] = Slider("Cursor Size", panel, Vector2.zero, 0f, 1f, o.SetCursorSize, o.SetInfoCursorSize);
+            o.cursorColorInnerPickers[i] = Picker("Cursor Inner Color", panel, V(-600f, -400f), o.SetCursorColorInner, o.SetInfoCursorColor);
+            o.cursorColorOuterPickers[i] = Picker("Cursor Outer Color", panel, V(600f, -400f), o.SetCursorColorOuter, o.SetInfoCursorColor);
             o.cursorSizePreviews[i] = Pointer("Cursor Preview", panel);
         }
-        Slider("Rope Quality", canvas, V(1400f, 400f), 0.25f, 2f, o.SetRopeSimQuality).Value = 1f;
-        Slider("Cloud Quality Lower", canvas, V(1400f, 250f), 0.25f, 1f, o.SetCloudQualityLower);
-        Slider("Cloud Quality Upper", canvas, V(1400f, 100f), 0.25f, 1f, o.SetCloudQualityUpper);
+        Slider("Rope Quality", canvas, V(1400f, 400f), 0.25f, 2f, o.SetRopeSimQuality, o.SetInfoRopeSimQuality).Value = 1f;
+        Slider("Cloud Quality Lower", canvas, V(1400f, 250f), 0.25f, 1f, o.SetCloudQualityLower, o.SetInfoCloudResolution);
+        Slider("Cloud Quality Upper", canvas, V(1400f, 100f), 0.25f, 1f, o.SetCloudQualityUpper, o.SetInfoCloudResolution);
         Slider("Time Of Day", canvas, V(1400f, -50f), 0f, 1f, o.SetTimeOfDay);
-        Button("1920x1080", canvas, V(1400f, -250f), () => { o.SetResolutionWidth(1920); o.SetResolutionHeight(1080); });
-        Button("Fullscreen", canvas, V(1400f, -400f), () => o.SetFullscreenMode((int)FullScreenMode.FullScreenWindow));
-        Button("Windowed", canvas, V(1400f, -550f), () => o.SetFullscreenMode((int)FullScreenMode.Windowed));
+        Button("1920x1080", canvas, V(1400f, -250f), () => { o.SetInfoResolution(); o.SetResolutionWidth(1920); o.SetResolutionHeight(1080); });
+        Button("Fullscreen", canvas, V(1400f, -400f), () => { o.SetInfoScreenMode(); o.SetFullscreenMode((int)FullScreenMode.FullScreenWindow); });
+        Button("Windowed", canvas, V(1400f, -550f), () => { o.SetInfoScreenMode(); o.SetFullscreenMode((int)FullScreenMode.Windowed); });
+        Button("Back", canvas, V(1400f, -700f), () => { canvas.gameObject.SetActive(false); if (startMenu) startMenu.SetCursorSettings(); });
     }
 
     internal static ProceduralIslands World(GameObject go)
@@ -385,7 +388,7 @@ public class GameScene
         engine.propeller = Box("Propeller", engine.transform, new Vector3(0f, 0f, 0.55f), new Vector3(0.9f, 0.1f, 0.05f), false).transform;
 
         HorizontalRotator rotator = Part<HorizontalRotator>("Horizontal Rotator", s, -7.5f, 3f, AirshipPart.Sides.Everything);
-        GameObject top = Box("Rotator", rotator.transform, new Vector3(0f, 0.45f, 0f), new Vector3(0.9f, 0.1f, 0.9f), true);
+        GameObject top = Box("Rotator", rotator.transform, new Vector3(0f, 0.4f, 0f), new Vector3(0.9f, 0.1f, 0.9f), true);
         rotator.rotator = top.transform;
         rotator.rotatorRigidbody = top.AddComponent<Rigidbody>();
         rotator.rotatorRigidbody.useGravity = false;
@@ -659,23 +662,24 @@ public class GameScene
         return button;
     }
 
-    internal static EasySlider Slider(string name, Transform parent, Vector2 position, float min, float max, UnityAction<float> changed) => Slider<EasySlider>(name, parent, position, min, max, changed);
+    internal static EasySlider Slider(string name, Transform parent, Vector2 position, float min, float max, UnityAction<float> changed, UnityAction info = null) => Slider<EasySlider>(name, parent, position, min, max, changed, info);
 
-    static T Slider<T>(string name, Transform parent, Vector2 position, float min, float max, UnityAction<float> changed) where T : EasySlider
+    static T Slider<T>(string name, Transform parent, Vector2 position, float min, float max, UnityAction<float> changed, UnityAction info = null) where T : EasySlider
     {
         T slider = Rect(name, parent, position, V(800f, 60f)).gameObject.AddComponent<T>();
         slider.minValue = min;
         slider.maxValue = max;
         if (changed != null)
             slider.OnValueChanged.AddListener(changed);
+        if (info != null)
+            slider.OnValueChanged.AddListener(v => info());
         Text("Label", slider.transform, name);
         return slider;
     }
 
-    internal static ColorPicker Picker(string name, Transform parent, Vector2 position, UnityAction changed)
+    internal static ColorPicker Picker(string name, Transform parent, Vector2 position, UnityAction changed, UnityAction info = null)
     {
-        ColorPicker picker = Slider<ColorPicker>(name, parent, position, 0f, 1f, v => changed());
-        picker.OnValueYChanged.AddListener(v => changed());
+        ColorPicker picker = Slider<ColorPicker>(name, parent, position, 0f, 1f, v => changed(), info);
         picker.hueSlider = Slider("Hue", picker.transform, V(0f, -100f), 0f, 1f, v => changed());
         return picker;
     }

@@ -1,12 +1,10 @@
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace Pigeon
 {
     public class ColorPicker : EasySlider
     {
         public EasySlider hueSlider;
-        public UnityEvent<float> OnValueYChanged = new UnityEvent<float>();
 
         [SerializeField] float valueY;
 
@@ -16,7 +14,7 @@ namespace Pigeon
             set
             {
                 valueY = Mathf.Clamp(value, 0f, 1f);
-                OnValueYChanged?.Invoke(valueY);
+                OnValueChanged?.Invoke(Value);
             }
         }
 

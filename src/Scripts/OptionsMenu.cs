@@ -141,19 +141,19 @@ I think you want fullscreen.";
     // setting values
     public void SetCursorSensitivity(float value)
     {
-        playerControls[selectedPlayer].cursorSensitivity = Mathf.Lerp(0f, PlayerControls.cursorMax, value);
+        playerControls[selectedPlayer].cursorSensitivity = Mathf.Lerp(0f, PlayerControls.cursorMax, value / 100f);
     }
     public void SetLookSensitivity(float value)
     {
-        playerControls[selectedPlayer].lookSensitivity = Mathf.Lerp(0f, PlayerControls.lookMax, value);
+        playerControls[selectedPlayer].lookSensitivity = Mathf.Lerp(0f, PlayerControls.lookMax, value / 100f);
     }
     public void SetZoomSensitivity(float value)
     {
-        playerControls[selectedPlayer].zoomSensitivity = Mathf.Lerp(0f, PlayerControls.zoomMax, value);
+        playerControls[selectedPlayer].zoomSensitivity = Mathf.Lerp(0f, PlayerControls.zoomMax, value / 100f);
     }
     public void SetObjectRotationSensitivity(float value)
     {
-        playerControls[selectedPlayer].objectRotationSensitivity = Mathf.Lerp(0f, PlayerControls.objectRotationMax, value);
+        playerControls[selectedPlayer].objectRotationSensitivity = Mathf.Lerp(0f, PlayerControls.objectRotationMax, value / 100f);
     }
     public void SetCursorSize(float value)
     {
@@ -268,9 +268,9 @@ I think you want fullscreen.";
         if (player == -1)
             player = 0;
 
-        SetSliders(player);
         playerButtons[selectedPlayer].SetHover(false);
         selectedPlayer = player;
+        SetSliders(player);
         playerButtons[selectedPlayer].SetHover(true);
     }
 

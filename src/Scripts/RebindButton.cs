@@ -35,8 +35,8 @@ public class RebindButton : MonoBehaviour
         if (input != null)
         {
             text.text = input;
-            button.ignoreEvents = false;
         }
+        button.ignoreEvents = false;
     }
 
 }

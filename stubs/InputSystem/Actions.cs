@@ -193,7 +193,7 @@ namespace UnityEngine.InputSystem
             private readonly InputAction action;
             private readonly List<string> excludedPaths = new List<string>();
             private string cancelPath;
-            private Action<RebindingOperation> onComplete;
+            private Action<RebindingOperation> onComplete, onCancel;
 
             internal RebindingOperation(InputAction action) { this.action = action; }
 
@@ -220,6 +220,12 @@ namespace UnityEngine.InputSystem
                 return this;
             }
 
+            public RebindingOperation OnCancel(Action<RebindingOperation> callback)
+            {
+                onCancel = callback;
+                return this;
+            }
+
             public RebindingOperation Start()
             {
                 if (action.enabled) throw new InvalidOperationException($"Cannot rebind action '{action.name}' while it is enabled");
@@ -233,6 +239,7 @@ namespace UnityEngine.InputSystem
                 {
                     canceled = true;
                     InputState.rebinds.Remove(this);
+                    onCancel?.Invoke(this);
                 }
                 else if (control is ButtonControl && !excludedPaths.Any(control.Matches))
                 {

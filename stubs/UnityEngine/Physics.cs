@@ -601,6 +601,8 @@ namespace UnityEngine
                     t.position = pivot + q * (t.position - pivot);
                 }
             }
+            else
+                velocity = angularVelocity = Vector3.zero;
             accel = impulse = angularAccel = angularImpulse = Vector3.zero;
         }
     }

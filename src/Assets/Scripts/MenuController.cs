@@ -221,6 +221,7 @@ public class MenuController : MonoBehaviour
                 
                 print("REBOUND KEY TO " + path);
             })
+            .OnCancel(operation => { callback.Invoke(null); operation.Dispose(); inputManager.OnEnable(); })
             .Start();
     }
 

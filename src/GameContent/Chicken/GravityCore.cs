@@ -85,7 +85,7 @@ public class GravityCore : AirshipPart {
                 floatingRigidbody.gameObject.layer = LayerMask.NameToLayer("Default");
             }
             part.SetRigidbodyValues();
-            part.Rigidbody.AddExplosionForce(overloadExplosionForce, transform.localPosition, explosionRadius);
+            part.Rigidbody.AddExplosionForce(overloadExplosionForce, transform.position, explosionRadius);
             part.AirshipGroup = null;
             part.OnRigidbodyChanged?.Invoke(part.Rigidbody);
         }

@@ -103,10 +103,12 @@ public class InputManager : MonoBehaviour, PlayerControls.IPlayerActions
 
     public void OnEnable()
     {
+        controls?.Enable();
     }
 
     public void OnDisable()
     {
+        controls?.Disable();
     }
 
     void OnInteractTemp(InputAction.CallbackContext context)

@@ -248,9 +248,10 @@ public class Collectable : MonoBehaviour, ICollectable, IVolatileRigidbody, IInt
         }
     }
 
+    // Objects without extent (tethers) sit on the surface they are placed on: nothing to check.
     public virtual bool Obstructed(Vector3 position, Quaternion rotation)
     {
-        return Physics.CheckBox(position, Vector3.one * (YHalfExtent * 0.7f), rotation);
+        return YHalfExtent > 0f && Physics.CheckBox(position, Vector3.one * (YHalfExtent * 0.7f), rotation);
     }
 
     protected virtual void Update()

@@ -181,9 +181,9 @@ public class RockIsland : IChunkObject
                     triangles = trianglesBase.ToList();
                 }
 
-                int index = UnityEngine.Random.Range(0, triangles.Count);
+                int index = triangles[UnityEngine.Random.Range(0, triangles.Count)];
 
-                triangles.Remove(triangles[index]);
+                triangles.Remove(index);
                 index *= 3;
 
                 float r1 = Mathf.Sqrt(Random.value);

@@ -112,7 +112,7 @@ public class PlatformBalloon : Collectable
 
     public override void OnPlace()
     {
-        basePlatform.airshipTransform.localPosition = transform.localPosition - basePlatformPlacePosition;
+        basePlatform.airshipTransform.position = transform.position - basePlatformPlacePosition;
         basePlatform.gameObject.SetActive(true);
     }
 

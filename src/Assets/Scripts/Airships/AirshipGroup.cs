@@ -73,6 +73,8 @@ public class AirshipGroup : MonoBehaviour
         {
             group.rigidbody.velocity = old.velocity;
             group.rigidbody.angularVelocity = old.angularVelocity;
+            group.rigidbody.drag = old.drag;
+            group.rigidbody.angularDrag = old.angularDrag;
         }
         group.AddPart(part);
         return group;

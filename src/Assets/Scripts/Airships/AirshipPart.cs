@@ -118,7 +118,7 @@ public class AirshipPart : Collectable, IAirshipPart
         Transform oldParent = transform.parent;
         transform.SetParent(FloatingWorldOrigin.origin);
 
-        if (oldParent != null)
+        if (oldParent != null && oldParent.GetComponent<AirshipGroup>())
         {
             int siblings = oldParent.childCount;
             if (siblings <= 1)
@@ -231,7 +231,7 @@ public class AirshipPart : Collectable, IAirshipPart
             bool prefix = false;
             if (airshipPart && airshipPart.otherPlaceOnThisOverrides != null)
             {
-                prefix = airshipPart.otherPlaceOnThisOverrides.Invoke(this, targetObject.localPosition + raycastHit.normal, targetObject.rotation * Quaternion.Inverse(Quaternion.FromToRotation(Quaternion.Inverse(targetObject.rotation) * raycastHit.normal, Vector3.up)) * manualRotation, targetGroup);
+                prefix = airshipPart.otherPlaceOnThisOverrides.Invoke(this, targetObject.position + raycastHit.normal, targetObject.rotation * Quaternion.Inverse(Quaternion.FromToRotation(Quaternion.Inverse(targetObject.rotation) * raycastHit.normal, Vector3.up)) * manualRotation, targetGroup);
             }
             
             //If we are hitting an airshippart, try to run a "OtherPlaceOnThis" only if we're not overriding the normal place with the prefix

@@ -106,6 +106,7 @@ public class StartMenu : MonoBehaviour
                 StopAllCoroutines();
                 InputUser.listenForUnpairedDeviceActivity = 0;
                 InputUser.onUnpairedDeviceUsed -= PairPlayer;
+                pairingPlayers = false;
 
                 for (int i = 0; i < playerSelectButtons.Length; i++)
                 {
@@ -121,7 +122,8 @@ public class StartMenu : MonoBehaviour
                         inputManager.controls?.Dispose();
                     }
 
-                    Destroy(FloatingWorldOrigin.players[i].gameObject);
+                    if (FloatingWorldOrigin.players[i] != FloatingWorldOrigin.origin)
+                        Destroy(FloatingWorldOrigin.players[i].parent.gameObject);
                 }
 
                 FloatingWorldOrigin.players.Clear();
@@ -224,6 +226,7 @@ public class StartMenu : MonoBehaviour
         inputManager.controls.Enable();
 
         FloatingWorldOrigin.players[0].parent.gameObject.SetActive(true);
+        OptionsMenu.AssignControlValues(0);
 
         Destroy(camera.gameObject);
     }
@@ -263,6 +266,7 @@ public class StartMenu : MonoBehaviour
             }
         }
 
+        FloatingWorldOrigin.players.Clear();
         FloatingWorldOrigin.playerInteracts.Clear();
 
         FloatingWorldOrigin.players.Add(FloatingWorldOrigin.origin);

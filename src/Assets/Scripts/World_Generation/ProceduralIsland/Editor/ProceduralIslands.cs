@@ -240,12 +240,12 @@ public class ProceduralIslands : MonoBehaviour {
 
         island.bottomGameObject.transform.eulerAngles = new Vector3(180, 0, 0);
         island.bottomGameObject.transform.localScale = new Vector3(1, 1, -1);
-        island.bottomGameObject.transform.localPosition = new Vector3(
-            island.topGameObject.transform.localPosition.x, 
-            (-island.topGameObject.transform.localPosition.y) + 
+        island.bottomGameObject.transform.position = new Vector3(
+            island.topGameObject.transform.position.x, 
+            (-island.topGameObject.transform.position.y) + 
             (island.topGameObject.transform.TransformPoint(Vector3.up * island.topMeshData.MinVertexHeight).y) + 
             (island.topGameObject.transform.TransformPoint(Vector3.up * island.bottomMeshData.MinVertexHeight).y),
-            island.topGameObject.transform.localPosition.z)
+            island.topGameObject.transform.position.z)
         ;
         
         chunks[island.Coordinate] = island;
@@ -394,8 +394,8 @@ public class ProceduralIslands : MonoBehaviour {
             
             for (int i = 0; i < takeCount; i++) {
                 // Take a random triangle
-                int randomIndex = Random.Range(0, triangles.Count);
-                triangles.Remove(triangles[randomIndex]);
+                int randomIndex = triangles[Random.Range(0, triangles.Count)];
+                triangles.Remove(randomIndex);
                 
                 randomIndex *= 3;
                 Vector3 pos = (mesh.vertices[randomIndex] + mesh.vertices[randomIndex + 1] + mesh.vertices[randomIndex + 2]) / 3;
@@ -500,7 +500,7 @@ public class ProceduralIslands : MonoBehaviour {
             }
         }
 
-        if (gameObject.TryGetComponent(out IAirshipPart component)) {
+        if (gameObject.TryGetComponent(out IAirshipPart component) && component.AirshipGroup) {
             for (int i = 0; i < component.AirshipGroup.parts.Count; i++) {
                 if (component.AirshipGroup.parts[i] is RespawnStation { isActive: true}) {
                     return true;
