@@ -11,11 +11,7 @@ namespace Pigeon
         public float ValueY
         {
             get => valueY;
-            set
-            {
-                valueY = Mathf.Clamp(value, 0f, 1f);
-                OnValueChanged?.Invoke(Value);
-            }
+            set => valueY = Mathf.Clamp(value, 0f, 1f);
         }
 
         public Color GetColor()

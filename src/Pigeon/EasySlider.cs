@@ -14,11 +14,7 @@ namespace Pigeon
         public float Value
         {
             get => value;
-            set
-            {
-                this.value = Mathf.Clamp(value, minValue, maxValue);
-                OnValueChanged?.Invoke(this.value);
-            }
+            set => this.value = Mathf.Clamp(value, minValue, maxValue);
         }
 
         public int RandomInt()

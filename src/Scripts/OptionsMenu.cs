@@ -268,9 +268,9 @@ I think you want fullscreen.";
         if (player == -1)
             player = 0;
 
+        SetSliders(player);
         playerButtons[selectedPlayer].SetHover(false);
         selectedPlayer = player;
-        SetSliders(player);
         playerButtons[selectedPlayer].SetHover(true);
     }
 

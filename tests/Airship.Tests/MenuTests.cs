@@ -246,8 +246,8 @@ public class MenuTests
     {
         PlayerInteract player = Play(out GameScene scene);
         MenuController menu = player.GetComponent<MenuController>();
-        Find<EasySlider>(menu.optionsSubMenus, "Look Sensitivity").Value = 10f;
-        Find<EasySlider>(menu.optionsSubMenus, "Zoom Sensitivity").Value = 4f;
+        TestSupport.Slide(Find<EasySlider>(menu.optionsSubMenus, "Look Sensitivity"), 10f);
+        TestSupport.Slide(Find<EasySlider>(menu.optionsSubMenus, "Zoom Sensitivity"), 4f);
         Assert.Equal(0.05f, player.playerLook.lookSensitivity, 5);
         Assert.Equal(4f, player.playerLook.zoomSensitivity);
 
@@ -287,15 +287,15 @@ public class MenuTests
     {
         PlayerInteract player = Play(out GameScene scene);
         OptionsMenu o = scene.optionsMenu;
-        o.cursorSensitivitySliders[0].Value = 20f;
-        o.lookSensitivitySliders[0].Value = 50f;
-        o.zoomSensitivitySliders[0].Value = 25f;
-        o.objectRotationSensitivitySliders[0].Value = 100f;
-        o.cursorSizeSliders[0].Value = 2f / 7f;
+        TestSupport.Slide(o.cursorSensitivitySliders[0], 20f);
+        TestSupport.Slide(o.lookSensitivitySliders[0], 50f);
+        TestSupport.Slide(o.zoomSensitivitySliders[0], 25f);
+        TestSupport.Slide(o.objectRotationSensitivitySliders[0], 100f);
+        TestSupport.Slide(o.cursorSizeSliders[0], 2f / 7f);
         ColorPicker inner = o.cursorColorInnerPickers[0];
-        inner.hueSlider.Value = 1f / 3f;
-        inner.Value = 1f;
-        inner.ValueY = 1f;
+        TestSupport.Slide(inner.hueSlider, 1f / 3f);
+        TestSupport.Slide(inner, 1f);
+        TestSupport.SlideY(inner, 1f);
         Click(Find<Button>(o, "Back"));
 
         Assert.False(o.gameObject.activeSelf);
@@ -315,9 +315,9 @@ public class MenuTests
         Host.RunFrames(1);
         VertletRope[] ropes = { player.GetComponent<GrapplingHook>().rope, parts.GetComponentInChildren<Harpoon>().rope, Find<Tether>(parts.transform, "Attached Tether").rope, Find<Tether>(parts.transform, "Connection Tether").rope };
         EasySlider quality = Find<EasySlider>(o, "Rope Quality");
-        quality.Value = 2f;
+        TestSupport.Slide(quality, 2f);
         Assert.Equal(new[] { 40, 40, 24, 12 }, ropes.Select(r => r.segments));
-        quality.Value = 0.5f;
+        TestSupport.Slide(quality, 0.5f);
         Assert.Equal(new[] { 10, 10, 6, 12 }, ropes.Select(r => r.segments));
     }
 
@@ -334,11 +334,11 @@ public class MenuTests
         Host.RunFrames(120);
         Assert.Equal(new[] { false, true, false }, o.playerButtons.Select(b => b.Hovered));
         Assert.Equal(new[] { 3840f, 0f, 3840f }, o.controls.Select(r => (float)Math.Round(r.anchoredPosition.x)));
-        o.cursorSensitivitySliders[1].Value = 50f;
-        o.cursorSizeSliders[1].Value = 0.5f;
+        TestSupport.Slide(o.cursorSensitivitySliders[1], 50f);
+        TestSupport.Slide(o.cursorSizeSliders[1], 0.5f);
         ColorPicker outer = o.cursorColorOuterPickers[1];
-        outer.Value = 1f;
-        outer.ValueY = 0.5f;
+        TestSupport.Slide(outer, 1f);
+        TestSupport.SlideY(outer, 0.5f);
         Assert.Equal("RGBA(0.500, 0.000, 0.000, 0.860)", c[1].cursorColorOuter.ToString());
         Assert.Equal(Vector3.one * 3.5f, o.cursorSizePreviews[1].localScale);
         Assert.StartsWith("Cursor/Crosshair Color", o.infoText.text);
@@ -348,10 +348,10 @@ public class MenuTests
         Assert.Equal(0.7f, c[0].cursorSensitivity, 4);
 
         EasySlider Slider(string name) => Find<EasySlider>(o, name);
-        Slider("Cloud Quality Lower").Value = 0.5f;
-        Slider("Cloud Quality Upper").Value = 0.75f;
+        TestSupport.Slide(Slider("Cloud Quality Lower"), 0.5f);
+        TestSupport.Slide(Slider("Cloud Quality Upper"), 0.75f);
         Assert.StartsWith("Cloud Quality", o.infoText.text);
-        Slider("Time Of Day").Value = 0.25f;
+        TestSupport.Slide(Slider("Time Of Day"), 0.25f);
         Assert.Equal(new[] { 0.5f, 0.75f, 9f }, new[] { scene.clouds.PhysicsCloudPass.resolution, scene.clouds.LayeredCloudPass.resolution, scene.sky.hour });
 
         Screen.SetResolution(1280, 720, FullScreenMode.FullScreenWindow);
@@ -361,7 +361,7 @@ public class MenuTests
         Assert.Equal((1920, 1080, FullScreenMode.Windowed), (Screen.width, Screen.height, Screen.fullScreenMode));
         Assert.StartsWith("Resolution", o.infoText.text);
 
-        o.cursorSizeSliders[0].Value = 0.25f;
+        TestSupport.Slide(o.cursorSizeSliders[0], 0.25f);
         Click(Find<Button>(o, "Back"));
         Assert.Equal(Vector3.one * 1.75f, scene.menuCursor.transform.localScale);
         Assert.Equal(c[0].cursorColorInner, scene.menuCursor.transform.GetChild(0).GetComponent<RectOutline>().color);
@@ -447,9 +447,9 @@ public class MenuTests
         EasySlider slider = Find<EasySlider>(scene.optionsMenu, "Rope Quality");
         float heard = 0f;
         slider.OnValueChanged.AddListener(v => heard = v);
-        slider.Value = 5f;
+        TestSupport.Slide(slider, 5f);
         Assert.Equal((2f, 2f), (slider.Value, heard));
-        slider.Value = -1f;
+        TestSupport.Slide(slider, -1f);
         Assert.Equal(0.25f, heard);
         for (int i = 0; i < 50; i++)
         {
@@ -459,11 +459,11 @@ public class MenuTests
 
         ColorPicker picker = scene.optionsMenu.cursorColorInnerPickers[2];
         picker.OnValueChanged.AddListener(v => heard = -1f);
-        picker.hueSlider.Value = 2f / 3f;
-        picker.Value = 0.5f;
+        TestSupport.Slide(picker.hueSlider, 2f / 3f);
+        TestSupport.Slide(picker, 0.5f);
         heard = 0f;
-        picker.ValueY = 3f;
-        Assert.Equal((-1f, 1f), (heard, picker.ValueY));
+        picker.ValueY = 3f; // setting a value is silent: only a user's drag tells the listeners
+        Assert.Equal((0f, 1f), (heard, picker.ValueY));
         Assert.Equal("RGBA(0.500, 0.500, 1.000, 1.000)", picker.GetColor().ToString());
 
         Func<float, float>[] eases = { EaseInQuadratic, EaseInOutQuadratic, EaseOutCubic, EaseInQuartic, EaseInOutQuartic, EaseOutQuintic, EaseInOutQuintic, EaseInOutExponential, EaseOutElastic };

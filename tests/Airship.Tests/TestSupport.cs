@@ -1,3 +1,4 @@
+using Pigeon;
 using UnityEngine;
 using UnityEngine.InputSystem.Controls;
 using Xunit;
@@ -14,5 +15,19 @@ public static class TestSupport
         Host.RunFrames(1);
         Host.Release(button);
         Host.RunFrames(1);
+    }
+
+    // A user's drag of a slider: it takes the value and tells its listeners (setting Value alone is silent).
+    public static void Slide(EasySlider slider, float value)
+    {
+        slider.Value = value;
+        slider.OnValueChanged.Invoke(slider.Value);
+    }
+
+    // A user's drag of a colour picker's brightness.
+    public static void SlideY(ColorPicker picker, float value)
+    {
+        picker.ValueY = value;
+        picker.OnValueChanged.Invoke(picker.Value);
     }
 }

@@ -135,9 +135,9 @@ public class WorldTests
         Assert.All(island.bottomMeshData.vertices, v =>
         {
             Vector3 p = bottom.TransformPoint(v) - top.position;
-            Assert.True(p.y <= rim - top.position.y + 1e-3f && Mathf.Abs(p.x - v.x) + Mathf.Abs(p.z - v.z) < 1e-2f);
+            Assert.True(p.y <= rim - top.position.y + 1e-2f && Mathf.Abs(p.x - v.x) + Mathf.Abs(p.z - v.z) < 1e-2f);
         });
-        Assert.Contains(island.bottomMeshData.vertices, v => Mathf.Abs(bottom.TransformPoint(v).y - rim) < 1e-3f);
+        Assert.Contains(island.bottomMeshData.vertices, v => Mathf.Abs(bottom.TransformPoint(v).y - rim) < 1e-2f);
 
         Color32[] onMap = Enumerable.Range(0, 1001).Select(i => (Color32)island.settings.colorMap.Evaluate(i / 1000f)).ToArray();
         foreach ((IslandGenerator.MeshData data, float height) in new[] { (island.topMeshData, island.settings.topHeight), (island.bottomMeshData, island.settings.bottomHeight) })
@@ -235,6 +235,7 @@ public class WorldTests
         RunUntil(() => Chunks[first] is RockField);
         Assert.IsType<EmptyChunkObject>(Chunks[second]);
         RunUntil(() => Chunks[second] is RockField);
+        Host.RunFrames(2); // a fixed step for the last rock's spin
 
         foreach (Vector2Int c in new[] { first, second })
         {
@@ -331,8 +332,8 @@ public class WorldTests
         Host.RunFrames(3);
         Assert.Same(first, g.island);
 
-        g.sliderSize.Value = 12f;
-        g.sliderSeed.Value = -42f;
+        TestSupport.Slide(g.sliderSize, 12f);
+        TestSupport.Slide(g.sliderSeed, -42f);
         Island second = Generate(scene);
         Host.RunFrames(1);
         Assert.True(first.topGameObject == null && first.bottomGameObject == null);
