@@ -70,7 +70,6 @@ namespace UnityEngine.InputSystem
 
             public InputControl control { get; }
             public bool started => phase == 1;
-            public bool performed => phase == 2;
             public bool canceled => phase == 3;
             public TValue ReadValue<TValue>() where TValue : struct => value is TValue v ? v : default;
             public bool ReadValueAsButton() => IsPressed(value);

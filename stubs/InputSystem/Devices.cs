@@ -184,7 +184,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => state.x >= 0.5f;
         public bool wasPressedThisFrame => pressFrame == Time.frameCount;
-        public float ReadValue() => state.x;
         internal override object Value => state.x;
     }
 

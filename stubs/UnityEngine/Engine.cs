@@ -108,7 +108,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh mesh;
-        public Mesh sharedMesh { get => mesh; set => mesh = value; }
     }
 
     public class Shader : Object
@@ -137,7 +136,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colorValues[name] = value;
         public Color GetColor(string name) => colorValues.TryGetValue(name, out Color c) ? c : default;
         public void SetFloat(string name, float value) => floatValues[name] = value;
-        public float GetFloat(string name) => floatValues.TryGetValue(name, out float f) ? f : 0f;
     }
 
     public class Renderer : Component
@@ -190,8 +188,6 @@ namespace UnityEngine
             set => Array.Resize(ref points, value);
         }
 
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
     }
 
@@ -247,7 +243,7 @@ namespace UnityEngine
         internal static void Reset() => SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
