@@ -487,6 +487,7 @@ public class AirshipTests
     public void A10_FloatingRockHandsItsBodyMassAndDragToTheAirshipBuiltOnIt()
     {
         Begin();
+        Random.InitState(7);
         scene.rockFields.GenerateRockField(new Vector2Int(3, 3));
         FloatingRigidbody rock = null;
         for (int i = 0; i < 600 && !rock; i++)
@@ -496,13 +497,19 @@ public class AirshipTests
         }
         // Met by the player: the rock field's rock floats beside the island.
         rock.transform.position = player.position + new Vector3(0f, -1.5f, -6f);
+        rock.Rigidbody.angularVelocity = Vector3.zero;
         Extractable extractable = rock.GetComponent<Extractable>();
         float mass = rock.mass, drag = rock.Rigidbody.drag;
 
         ResearchStation research = Part<ResearchStation>();
         Pick(research);
-        Aim(rock.transform.position);
-        Host.RunFrames(30);
+        // The user moves the crosshair over the rock's random faces until the preview clears.
+        foreach (Vector3 offset in new[] { Vector3.zero, Vector3.up * 0.4f, Vector3.left * 0.4f, Vector3.right * 0.4f })
+        {
+            Aim(rock.transform.position + offset);
+            Host.RunFrames(30);
+            if (pi.previewMaterialColor.r < 0.5f) break;
+        }
         Assert.True(pi.previewMaterialColor.r < 0.5f);
         Click();
         AirshipGroup group = rock.AirshipGroup;
