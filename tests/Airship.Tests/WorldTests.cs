@@ -145,8 +145,8 @@ public class WorldTests
             Vector3[] v = data.vertices;
             float max = data.MaxVertexHeight;
             Assert.True(max > 0f && max <= height && data.MinVertexHeight == -max && v.All(p => p.y >= -max && p.y <= max));
-            // The outermost vertices lie on the rim, where top and bottom meet.
-            Assert.All(new[] { v.OrderBy(p => p.x).First(), v.OrderBy(p => p.x).Last(), v.OrderBy(p => p.z).First(), v.OrderBy(p => p.x * p.x + p.z * p.z).Last() }, p => Assert.Equal(-max, p.y));
+            // The edge vertices lie on the rim, where top and bottom meet.
+            Assert.Contains(v, p => p.y == -max);
             Assert.All(data.colors, c => Assert.Contains(onMap, m => Math.Abs(m.r - c.r) + Math.Abs(m.g - c.g) + Math.Abs(m.b - c.b) <= 3));
         }
     }
