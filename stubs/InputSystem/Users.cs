@@ -24,6 +24,14 @@ namespace UnityEngine.InputSystem.Users
             return user;
         }
 
+        public static InputUser FindUserPairedToDevice(InputDevice device) => users.FirstOrDefault(u => u.pairedDevices.Contains(device));
+
+        public void UnpairDevicesAndRemoveUser()
+        {
+            pairedDevices.Clear();
+            users.Remove(this);
+        }
+
         public void AssociateActionsWithUser(IInputActionCollection actions) => actions.devices = new ReadOnlyArray<InputDevice>(pairedDevices.ToArray());
 
         public static InputControlList<InputDevice> GetUnpairedInputDevices() => new InputControlList<InputDevice>(InputState.devices.Where(d => !IsPaired(d)));

@@ -124,10 +124,6 @@ public class MenuTests
         Assert.Equal(new[] { "0 0.5 0.65 0.5", "0 0 0.65 0.5", "0.65 0 0.35 1" }, players.Select(p => p.playerLook.camera.rect).Select(r => $"{r.x:0.##} {r.y:0.##} {r.width:0.##} {r.height:0.##}"));
         Assert.Equal(0, InputUser.listenForUnpairedDeviceActivity);
 
-        Host.SetValue(pad.rightStick, new Vector2(0.5f, 1f));
-        Assert.Equal(new Vector2(0.5f, 1f) * Time.deltaTime, players[1].input.MouseDelta);
-        Assert.Equal(Vector2.zero, players[2].input.MouseDelta);
-
         Host.RunFrames(70);
         Assert.True(menu.camera == null);
         for (int i = 0; i < 3; i++)
@@ -136,25 +132,42 @@ public class MenuTests
             Near(players[i].ScreenCenter, menu.playerSelectButtonTransforms[i].anchoredPosition, 0.5f);
             Assert.Equal(0.7f, players[i].cursorSensitivity, 4);
         }
+        Host.SetValue(pad.rightStick, new Vector2(0.5f, 1f));
+        Assert.Equal(new Vector2(0.5f, 1f) * Time.deltaTime, players[1].input.MouseDelta);
+        Assert.Equal(Vector2.zero, players[2].input.MouseDelta);
+
+        // Each player's menu key opens its own menu; the pause canvas closes with its opener's menu and frees everyone.
+        TestSupport.Tap(Keys.escapeKey);
+        TestSupport.Tap(pad.start);
+        Assert.True(scene.pauseMenu.gameObject.activeSelf);
+        TestSupport.Tap(pad.start);
+        Assert.True(scene.pauseMenu.gameObject.activeSelf);
+        TestSupport.Tap(Keys.escapeKey);
+        Assert.False(scene.pauseMenu.gameObject.activeSelf);
+        Assert.All(players, p => Assert.Equal(0, p.InteractionLockRequests + p.playerLook.RotationLockRequests + p.playerLook.ZoomLockRequests));
+        TestSupport.Tap(pad.start);
+        Click(Find<Button>(players[1].GetComponent<MenuController>().menuMove, "Die"));
+        Assert.Equal(new[] { false, true, false }, players.Select(p => p.GetComponent<PlayerDeath>().deathCanvas.activeSelf));
     }
 
     [Fact]
     public void EscapeAndBackUndoPairing()
     {
         GameScene scene = Loaded();
-        Gamepad pad = Host.AddGamepad();
         Click(scene.twoPlayersButton);
         Host.RunFrames(2);
         TestSupport.Tap(Keys.escapeKey);
         Assert.True(FloatingWorldOrigin.origin);
         Assert.Equal(new[] { FloatingWorldOrigin.origin }, FloatingWorldOrigin.players);
 
+        // A joined player waits for the others (its menu key opens nothing); its devices join again after Escape and after Back.
         Click(scene.twoPlayersButton);
         Host.RunFrames(2);
-        TestSupport.Tap(pad.buttonSouth);
+        TestSupport.Tap(Keys.spaceKey);
         GameObject joined = FloatingWorldOrigin.players[0].parent.gameObject;
         TestSupport.Tap(Keys.escapeKey);
         Assert.False(joined);
+        Assert.False(scene.pauseMenu.gameObject.activeSelf);
         Assert.Equal(new[] { FloatingWorldOrigin.origin }, FloatingWorldOrigin.players);
         Assert.Equal(0, InputUser.listenForUnpairedDeviceActivity);
 
@@ -167,6 +180,11 @@ public class MenuTests
         Assert.False(joined);
         Assert.Equal(new[] { FloatingWorldOrigin.origin }, FloatingWorldOrigin.players);
         Assert.Equal(0, InputUser.listenForUnpairedDeviceActivity);
+
+        Click(scene.twoPlayersButton);
+        Host.RunFrames(2);
+        TestSupport.Tap(Keys.spaceKey);
+        Assert.NotSame(FloatingWorldOrigin.origin, FloatingWorldOrigin.players[0]);
     }
 
     [Fact]
@@ -208,15 +226,17 @@ public class MenuTests
         Assert.Equal(3840f, menu.menuMove.localPosition.x, 1);
         Click(Find<Button>(menu.menuMove, "Resume"));
         Host.RunFrames(120);
-        Assert.False(menu.menu.activeSelf || menu.title.gameObject.activeSelf);
-        Assert.Equal(0, player.playerLook.RotationLockRequests + player.InteractionLockRequests);
+        Assert.False(menu.menu.activeSelf || menu.title.gameObject.activeSelf || scene.pauseMenu.gameObject.activeSelf);
+        Assert.Equal(0, player.playerLook.RotationLockRequests + player.InteractionLockRequests + player.playerLook.ZoomLockRequests);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
 
         TestSupport.Tap(Keys.escapeKey);
+        Click(Find<Button>(menu.menuMove, "Options"));
+        TestSupport.Tap(Keys.escapeKey);
         TestSupport.Tap(Keys.escapeKey);
         Host.RunFrames(120);
-        Assert.False(menu.menu.activeSelf);
-        Assert.Equal(0, player.playerLook.RotationLockRequests + player.InteractionLockRequests);
+        Assert.False(menu.menu.activeSelf || scene.pauseMenu.gameObject.activeSelf);
+        Assert.Equal(0, player.playerLook.RotationLockRequests + player.InteractionLockRequests + player.playerLook.ZoomLockRequests);
     }
 
     [Fact]

@@ -359,15 +359,19 @@ public class PlayerTests
         Assert.True(movement.Rigidbody.isKinematic);
         Host.SendPointerEvent(death.respawnStationButton, PointerEventType.Down);
         Assert.Equal(station.transform.TransformPoint(station.respawnPoint), player.position, new Approx(0.01f));
-        Assert.False(death.deathCanvas.activeSelf);
-        Assert.Equal(0, interact.InteractionLockRequests);
+        Assert.False(death.deathCanvas.activeSelf || scene.pauseMenu.gameObject.activeSelf);
+        Assert.True(interact.crosshair.gameObject.activeSelf);
+        Tap(Keys.escapeKey);
+        Tap(Keys.escapeKey);
+        Assert.False(scene.pauseMenu.gameObject.activeSelf);
+        Assert.Equal(0, interact.InteractionLockRequests + look.RotationLockRequests + look.ZoomLockRequests);
     }
 
     [Fact]
     public void P6_GrappleHooksWhatTheCrosshairHitsAndPullsThePlayer()
     {
         Start();
-        Box(at + new Vector3(0f, 0f, 8f), new Vector3(1f, 6f, 1f));
+        GameObject pillar = Box(at + new Vector3(0f, 0f, 8f), new Vector3(1f, 6f, 1f));
         Tap(Keys.fKey);
         Assert.True(hook.enabled);
         Assert.True(hook.rope.lineRenderer.enabled);
@@ -384,6 +388,13 @@ public class PlayerTests
         Assert.False(hook.enabled);
         Assert.False(hook.rope.lineRenderer.enabled);
         Assert.Equal(0, look.ZoomLockRequests);
+
+        // The hooked object destroyed: the grapple ends and the hook stays readable.
+        Tap(Keys.fKey);
+        Object.Destroy(pillar);
+        Host.RunFrames(2);
+        Assert.False(hook.enabled);
+        Assert.Equal(player.localPosition, hook.HookPosition);
     }
 
     [Fact]

@@ -66,6 +66,7 @@ public class GrapplingHook : MonoBehaviour, IRope
             if (!hookedObject)
             {
                 EndGrapple();
+                return transform.localPosition;
             }
 
             return hookedObject.TransformPoint(localHitPosition) - FloatingWorldOrigin.origin.position;

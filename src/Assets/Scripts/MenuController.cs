@@ -96,6 +96,7 @@ public class MenuController : MonoBehaviour
             playerInteract.InteractionLockRequests++;
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
+            SetPauseMenu(true);
         }
         else
         {
@@ -107,6 +108,7 @@ public class MenuController : MonoBehaviour
                 playerInteract.InteractionLockRequests--;
                 Cursor.lockState = CursorLockMode.Locked;
                 Cursor.visible = false;
+                SetPauseMenu(false);
             }
         }
     }
@@ -126,7 +128,15 @@ public class MenuController : MonoBehaviour
             playerInteract.InteractionLockRequests--;
             Cursor.lockState = CursorLockMode.Locked;
             Cursor.visible = false;
+            SetPauseMenu(false);
         }
+    }
+
+    // The pause canvas opens with the first player's menu and closes with the menu of the player who opened it.
+    void SetPauseMenu(bool open)
+    {
+        if (open ? OptionsMenu.menuPlayerInteract == null : OptionsMenu.menuPlayerInteract == playerInteract)
+            playerInteract.TogglePauseMenu();
     }
 
     public void OpenDeathScreenTEMP()
@@ -141,7 +151,8 @@ public class MenuController : MonoBehaviour
         menuMove.localPosition = new Vector2(subMenu * menuLength, menuMove.localPosition.y);
         title.localPosition = new Vector2(titleOutPosition, title.localPosition.y);
 
-        FindObjectOfType<PlayerDeath>().InitiateDeath();
+        SetPauseMenu(false);
+        GetComponent<PlayerDeath>().InitiateDeath();
     }
 
     public void SetOptionsSubMenu(int n)

@@ -143,8 +143,6 @@ public class PlayerInteract : MonoBehaviour
         input.PrimaryInteractPressed += RequestRaycastForInteractables;
         input.SecondaryActionPressed += LockCrosshair;
         input.SecondaryActionReleased += UnlockCrosshair;
-
-        input.MenuPressed += TogglePauseMenu;
     }
 
     public void OnDisable()
@@ -153,8 +151,6 @@ public class PlayerInteract : MonoBehaviour
         input.PrimaryInteractPressed -= RequestRaycastForInteractables;
         input.SecondaryActionPressed -= LockCrosshair;
         input.SecondaryActionReleased -= UnlockCrosshair;
-
-        input.MenuPressed -= TogglePauseMenu;
     }
 
     public void TogglePauseMenu()

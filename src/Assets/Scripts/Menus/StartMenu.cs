@@ -119,6 +119,7 @@ public class StartMenu : MonoBehaviour
                 {
                     if (FloatingWorldOrigin.players[i].TryGetComponent(out InputManager inputManager))
                     {
+                        InputUser.FindUserPairedToDevice(inputManager.controls.devices.Value[0])?.UnpairDevicesAndRemoveUser();
                         inputManager.controls?.Dispose();
                     }
 
@@ -262,6 +263,7 @@ public class StartMenu : MonoBehaviour
         {
             if (FloatingWorldOrigin.players[i] != FloatingWorldOrigin.origin)
             {
+                InputUser.FindUserPairedToDevice(FloatingWorldOrigin.players[i].GetComponent<InputManager>().controls.devices.Value[0])?.UnpairDevicesAndRemoveUser();
                 Destroy(FloatingWorldOrigin.players[i].parent.gameObject);
             }
         }
@@ -374,6 +376,7 @@ public class StartMenu : MonoBehaviour
         }
 
         Camera playerCamera = newPlayer.GetComponentInChildren<Camera>();
+        newPlayer.SetActive(false);
 
         if (FloatingWorldOrigin.players.Count - 1 == 0)
         {
