@@ -128,7 +128,7 @@ public class GameScene
         threePlayersButton = Button("Three Players", startMenu.menuMove, V(-3840f, 0f), () => { startMenu.SetMenuIndex(0); startMenu.BeginPairingPlayers(true); });
         startMenu.twoPlayersButton = twoPlayersButton.gameObject;
         startMenu.threePlayersButton = threePlayersButton.gameObject;
-        optionsButton = Button("Options", startMenu.menuMove, V(-3840f, -200f), () => { startMenu.SetMenuIndex(-2); startMenu.StartCameraTransformCoroutine(1); optionsMenu.gameObject.SetActive(true); });
+        optionsButton = Button("Options", startMenu.menuMove, V(-3840f, -200f), () => { startMenu.SetMenuIndex(-2); startMenu.StartCameraTransformCoroutine(1); optionsMenu.gameObject.SetActive(true); menuCursor.Setup(optionsMenu.GetComponent<Canvas>()); });
         quitButton = Button("Quit", startMenu.menuMove, V(-3840f, -400f), startMenu.QuitToDesktop);
         RectTransform playMenu = Rect("Player Select", startMenu.menuMove, Vector2.zero, V(3840f, 2160f));
         startMenu.playMenu = playMenu.gameObject.AddComponent<MovingMenu>();
@@ -195,9 +195,10 @@ public class GameScene
         Slider("Cloud Quality Upper", canvas, V(1400f, 100f), 0.25f, 1f, o.SetCloudQualityUpper, o.SetInfoCloudResolution);
         Slider("Time Of Day", canvas, V(1400f, -50f), 0f, 1f, o.SetTimeOfDay);
         Button("1920x1080", canvas, V(1400f, -250f), () => { o.SetInfoResolution(); o.SetResolutionWidth(1920); o.SetResolutionHeight(1080); });
+        Button("Default Resolution", canvas, V(750f, -250f), () => { o.SetInfoResolution(); o.SetResolutionToDefault(); });
         Button("Fullscreen", canvas, V(1400f, -400f), () => { o.SetInfoScreenMode(); o.SetFullscreenMode((int)FullScreenMode.FullScreenWindow); });
         Button("Windowed", canvas, V(1400f, -550f), () => { o.SetInfoScreenMode(); o.SetFullscreenMode((int)FullScreenMode.Windowed); });
-        Button("Back", canvas, V(1400f, -700f), () => { canvas.gameObject.SetActive(false); if (startMenu) startMenu.SetCursorSettings(); });
+        Button("Back", canvas, V(1400f, -700f), () => { canvas.gameObject.SetActive(false); if (startMenu) { startMenu.SetCursorSettings(); menuCursor.Setup(startMenu.canvas); } });
     }
 
     internal static ProceduralIslands World(GameObject go)

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace Pigeon
 {
@@ -12,6 +13,13 @@ namespace Pigeon
         {
             get => valueY;
             set => valueY = Mathf.Clamp(value, 0f, 1f);
+        }
+
+        public override void OnDrag(PointerEventData eventData)
+        {
+            Rect rect = ((RectTransform)transform).rect;
+            ValueY = Mathf.InverseLerp(rect.y, rect.yMax, transform.InverseTransformPoint(eventData.position).y);
+            base.OnDrag(eventData);
         }
 
         public Color GetColor()

@@ -1,9 +1,10 @@
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace Pigeon
 {
-    public class EasySlider : MonoBehaviour
+    public class EasySlider : MonoBehaviour, IPointerDownHandler, IDragHandler
     {
         public float minValue = 0f;
         public float maxValue = 1f;
@@ -15,6 +16,19 @@ namespace Pigeon
         {
             get => value;
             set => this.value = Mathf.Clamp(value, minValue, maxValue);
+        }
+
+        public void OnPointerDown(PointerEventData eventData)
+        {
+            OnDrag(eventData);
+        }
+
+        // The value follows the pointer across the rect, clamped at its ends.
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            Rect rect = ((RectTransform)transform).rect;
+            Value = Mathf.Lerp(minValue, maxValue, Mathf.InverseLerp(rect.x, rect.xMax, transform.InverseTransformPoint(eventData.position).x));
+            OnValueChanged.Invoke(Value);
         }
 
         public int RandomInt()

@@ -1,4 +1,6 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 
 namespace Pigeon
 {
@@ -11,6 +13,7 @@ namespace Pigeon
         Canvas canvas;
         Button hovered;
         Button pressed;
+        EasySlider dragged;
         bool wasDown;
 
         public void Setup(Canvas canvas)
@@ -36,7 +39,7 @@ namespace Pigeon
             RectTransform rectTransform = (RectTransform)transform;
             rectTransform.anchoredPosition += Delta * sensitivity;
 
-            Button under = ButtonAt(transform.position);
+            Button under = At<Button>(transform.position);
             if (under != hovered)
             {
                 if (hovered != null) hovered.OnPointerExit(null);
@@ -55,21 +58,24 @@ namespace Pigeon
                 pressed.OnPointerUp(null);
                 pressed = null;
             }
+            PointerEventData data = new PointerEventData(EventSystem.current) { position = transform.position };
+            if (down && !wasDown && (dragged = At<EasySlider>(transform.position)) != null) dragged.OnPointerDown(data);
+            else if (down && dragged != null) dragged.OnDrag(data);
             wasDown = down;
         }
 
-        Vector2 Delta => input != null ? input.MouseDelta : controls.Player.MouseDelta.ReadValue<Vector2>();
+        // A gamepad's stick is a rate per second, as InputManager takes it.
+        Vector2 Delta => input != null ? input.MouseDelta : controls.Player.MouseDelta.ReadValue<Vector2>() * (controls.Player.MouseDelta.activeControl?.device is Gamepad ? Time.deltaTime : 1f);
 
-        Button ButtonAt(Vector3 point)
+        // The last widget under the cursor's screen point, seen through the canvas's camera when it has one (a world-space canvas).
+        T At<T>(Vector3 point) where T : Component
         {
-            Button found = null;
-            foreach (Button button in canvas.GetComponentsInChildren<Button>())
+            T found = null;
+            foreach (T widget in canvas.GetComponentsInChildren<T>())
             {
-                Rect rect = ((RectTransform)button.transform).rect;
-                Vector3 local = button.transform.InverseTransformPoint(point);
-                if (local.x >= rect.x && local.x <= rect.xMax && local.y >= rect.y && local.y <= rect.yMax)
+                if (RectTransformUtility.RectangleContainsScreenPoint((RectTransform)widget.transform, point, canvas.worldCamera))
                 {
-                    found = button;
+                    found = widget;
                 }
             }
             return found;

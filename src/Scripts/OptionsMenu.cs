@@ -294,6 +294,7 @@ I think you want fullscreen.";
 
     public void SetResolutionToDefault()
     {
+        Screen.SetResolution(Screen.currentResolution.width, Screen.currentResolution.height, Screen.fullScreenMode);
     }
 
     public void SetFullscreenMode(int mode)

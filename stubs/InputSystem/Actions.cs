@@ -1,6 +1,7 @@
-// Stand-in for Unity's Input System actions: bindings resolved to device controls, callbacks, interactive rebinding.
+// Stand-in for Unity's Input System actions: bindings resolved to device controls, binding processors, callbacks, interactive rebinding.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
@@ -37,9 +38,17 @@ namespace UnityEngine.InputSystem
         // A plain binding has a path; a 2D-vector composite has its parts up, down, left, right.
         internal class Binding
         {
-            internal string path, overridePath;
+            internal string path, overridePath, processors;
             internal Binding[] parts;
             internal string effectivePath => overridePath ?? path;
+
+            // The one processor the asset uses, as it writes it: "scaleVector2(x=2,y=3)" scales a Vector2 value.
+            internal object Process(object value)
+            {
+                if (processors == null || !(value is Vector2 v)) return value;
+                float[] scale = processors.Split('(', ')')[1].Split(',').Select(p => float.Parse(p.Split('=')[1], CultureInfo.InvariantCulture)).ToArray();
+                return new Vector2(v.x * scale[0], v.y * scale[1]);
+            }
         }
 
         public struct CompositeSyntax
@@ -82,6 +91,7 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public bool enabled { get; private set; }
+        public InputControl activeControl { get; private set; }
         public event Action<CallbackContext> started, performed, canceled;
 
         internal InputAction(string name, InputActionMap actionMap)
@@ -90,7 +100,7 @@ namespace UnityEngine.InputSystem
             this.actionMap = actionMap;
         }
 
-        public void AddBinding(string path) => bindings.Add(new Binding { path = path });
+        public void AddBinding(string path, string processors = null) => bindings.Add(new Binding { path = path, processors = processors });
 
         public CompositeSyntax AddCompositeBinding(string composite)
         {
@@ -122,14 +132,16 @@ namespace UnityEngine.InputSystem
 
         public TValue ReadValue<TValue>() where TValue : struct => enabled && Evaluate() is TValue v ? v : default;
 
-        // The value of the most actuated binding; null while none is actuated.
+        // The value of the most actuated binding (its control the active one); null while none is actuated.
         private object Evaluate()
         {
             object best = null;
             float bestMagnitude = 0f;
+            activeControl = null;
             foreach (Binding binding in bindings)
             {
                 object candidate;
+                InputControl control = null;
                 if (binding.parts != null)
                 {
                     float Part(int i) => binding.parts[i] != null && Resolve(binding.parts[i]).Any(c => c.Magnitude >= 0.5f) ? 1f : 0f;
@@ -137,13 +149,15 @@ namespace UnityEngine.InputSystem
                 }
                 else
                 {
-                    candidate = Resolve(binding).OrderByDescending(c => c.Magnitude).FirstOrDefault()?.Value;
+                    control = Resolve(binding).OrderByDescending(c => c.Magnitude).FirstOrDefault();
+                    candidate = binding.Process(control?.Value);
                 }
                 float magnitude = Magnitude(candidate);
                 if (magnitude > bestMagnitude)
                 {
                     best = candidate;
                     bestMagnitude = magnitude;
+                    activeControl = control;
                 }
             }
             return best;
@@ -162,12 +176,12 @@ namespace UnityEngine.InputSystem
             if (!inProgress)
             {
                 inProgress = true;
-                started?.Invoke(new CallbackContext(1, control, value));
-                performed?.Invoke(new CallbackContext(2, control, value));
+                started?.Invoke(new CallbackContext(1, activeControl, value));
+                performed?.Invoke(new CallbackContext(2, activeControl, value));
             }
             else if (changed)
             {
-                performed?.Invoke(new CallbackContext(2, control, value));
+                performed?.Invoke(new CallbackContext(2, activeControl, value));
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine services and plain-state components (Time, Resources, scenes, meshes, renderers, materials, camera, screen, cursor, application, debug, layers, inspector attributes).
+// Stand-in for Unity's engine services and plain-state components (Time, Resources, scenes, meshes, renderers, materials, camera, rect transform utility, screen, cursor, application, debug, layers, inspector attributes).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -221,17 +221,38 @@ namespace UnityEngine
         public Camera worldCamera;
     }
 
+    public static class RectTransformUtility
+    {
+        // The screen point's ray through the camera (straight into the screen without one, as for an overlay canvas) meets the rect's plane inside the rect.
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        {
+            Ray ray = cam != null ? cam.ScreenPointToRay(screenPoint) : new Ray(new Vector3(screenPoint.x, screenPoint.y, -100f), Vector3.forward);
+            Vector3 normal = rect.rotation * Vector3.back;
+            float distance = Vector3.Dot(rect.position - ray.origin, normal) / Vector3.Dot(ray.direction, normal);
+            Vector3 local = rect.InverseTransformPoint(ray.origin + ray.direction * distance);
+            Rect r = rect.rect;
+            return distance > 0f && local.x >= r.x && local.x <= r.xMax && local.y >= r.y && local.y <= r.yMax;
+        }
+    }
+
     public class AudioListener : Behaviour
     {
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
+    public struct Resolution
+    {
+        public int width, height;
+    }
+
     public static class Screen
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        // The display's own resolution.
+        public static Resolution currentResolution => new Resolution { width = 2560, height = 1440 };
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {

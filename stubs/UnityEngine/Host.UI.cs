@@ -1,16 +1,16 @@
-// Stand-in for Unity's EventSystem pointer dispatch: the host sends a pointer event to a UI object.
+// Stand-in for Unity's EventSystem pointer dispatch: the host sends a pointer event, at a screen position, to a UI object.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum PointerEventType { Enter, Exit, Down, Up, Click }
+    public enum PointerEventType { Enter, Exit, Down, Up, Click, Drag }
 
     public static partial class Host
     {
-        public static void SendPointerEvent(GameObject target, PointerEventType type)
+        public static void SendPointerEvent(GameObject target, PointerEventType type, Vector2 position = default)
         {
-            PointerEventData data = new PointerEventData();
+            PointerEventData data = new PointerEventData(null) { position = position };
             switch (type)
             {
                 case PointerEventType.Enter:
@@ -28,8 +28,11 @@ namespace UnityEngine
                     FirstHandlers<IPointerUpHandler>(target).ForEach(h => h.OnPointerUp(data));
                     break;
                 case PointerEventType.Click:
-                    SendPointerEvent(target, PointerEventType.Down);
-                    SendPointerEvent(target, PointerEventType.Up);
+                    SendPointerEvent(target, PointerEventType.Down, position);
+                    SendPointerEvent(target, PointerEventType.Up, position);
+                    break;
+                case PointerEventType.Drag:
+                    FirstHandlers<IDragHandler>(target).ForEach(h => h.OnDrag(data));
                     break;
             }
         }

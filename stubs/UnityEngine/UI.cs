@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI (UnityEngine.UI Graphic), EventSystems pointer interfaces and UnityEngine.Events: plain state and real listener calls.
+// Stand-in for Unity's UI (UnityEngine.UI Graphic), EventSystems pointer data and interfaces, and UnityEngine.Events: plain state and real listener calls.
 using System;
 using System.Collections.Generic;
 
@@ -13,8 +13,15 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.EventSystems
 {
+    public class EventSystem : MonoBehaviour
+    {
+        public static EventSystem current { get; set; }
+    }
+
     public class PointerEventData
     {
+        public PointerEventData(EventSystem eventSystem) { }
+        public Vector2 position { get; set; }
     }
 
     public interface IPointerEnterHandler
@@ -35,6 +42,11 @@ namespace UnityEngine.EventSystems
     public interface IPointerUpHandler
     {
         void OnPointerUp(PointerEventData eventData);
+    }
+
+    public interface IDragHandler
+    {
+        void OnDrag(PointerEventData eventData);
     }
 }
 

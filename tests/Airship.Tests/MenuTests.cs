@@ -125,7 +125,7 @@ public class MenuTests
         Assert.Equal(0, InputUser.listenForUnpairedDeviceActivity);
 
         Host.SetValue(pad.rightStick, new Vector2(0.5f, 1f));
-        Assert.Equal(new Vector2(0.5f, 1f) * Time.deltaTime, players[1].input.MouseDelta);
+        Assert.Equal(new Vector2(0.5f, 1f) * 2250f * Time.deltaTime, players[1].input.MouseDelta);
         Assert.Equal(Vector2.zero, players[2].input.MouseDelta);
 
         Host.RunFrames(70);
@@ -136,6 +136,23 @@ public class MenuTests
             Near(players[i].ScreenCenter, menu.playerSelectButtonTransforms[i].anchoredPosition, 0.5f);
             Assert.Equal(0.7f, players[i].cursorSensitivity, 4);
         }
+
+        // Full right stick: a second turns player 2's camera 90 degrees; a third of one moves the crosshair (left trigger held), then the pause menu's cursor.
+        PlayerInteract p = players[1];
+        float Push(int frames, Func<float> read)
+        {
+            Host.SetValue(pad.rightStick, Vector2.zero);
+            float from = read();
+            Host.SetValue(pad.rightStick, new Vector2(1f, 0f));
+            Host.RunFrames(frames);
+            return read() - from;
+        }
+        Assert.Equal(90f, Mathf.Repeat(Push(60, () => p.playerLook.transform.eulerAngles.y), 360f), 1);
+        Host.Press(pad.leftTrigger);
+        Assert.Equal(745.5f, Push(20, () => p.crosshair.localPosition.x), 1);
+        Host.Release(pad.leftTrigger);
+        TestSupport.Tap(pad.start);
+        Assert.Equal(525f, Push(20, () => p.cursor.transform.localPosition.x), 1);
     }
 
     [Fact]
@@ -246,13 +263,12 @@ public class MenuTests
     {
         PlayerInteract player = Play(out GameScene scene);
         MenuController menu = player.GetComponent<MenuController>();
+        TestSupport.Tap(Keys.escapeKey);
+        Click(Find<Button>(menu.menuMove, "Options"));
         TestSupport.Slide(Find<EasySlider>(menu.optionsSubMenus, "Look Sensitivity"), 10f);
         TestSupport.Slide(Find<EasySlider>(menu.optionsSubMenus, "Zoom Sensitivity"), 4f);
         Assert.Equal(0.05f, player.playerLook.lookSensitivity, 5);
-        Assert.Equal(4f, player.playerLook.zoomSensitivity);
-
-        TestSupport.Tap(Keys.escapeKey);
-        Click(Find<Button>(menu.menuMove, "Options"));
+        Assert.Equal(4f, player.playerLook.zoomSensitivity, 4);
         RebindButton sprint = menu.optionsSubMenus.GetComponentsInChildren<RebindButton>()[(int)RebindButton.InputBindings.Sprint];
         Click(sprint);
         Assert.False(player.input.controls.Player.Movement.enabled);
@@ -352,7 +368,7 @@ public class MenuTests
         TestSupport.Slide(Slider("Cloud Quality Upper"), 0.75f);
         Assert.StartsWith("Cloud Quality", o.infoText.text);
         TestSupport.Slide(Slider("Time Of Day"), 0.25f);
-        Assert.Equal(new[] { 0.5f, 0.75f, 9f }, new[] { scene.clouds.PhysicsCloudPass.resolution, scene.clouds.LayeredCloudPass.resolution, scene.sky.hour });
+        Assert.Equal(new[] { 0.5f, 0.75f, 9f }, new[] { scene.clouds.PhysicsCloudPass.resolution, scene.clouds.LayeredCloudPass.resolution, scene.sky.hour }.Select(v => (float)Math.Round(v, 4)));
 
         Screen.SetResolution(1280, 720, FullScreenMode.FullScreenWindow);
         Click(Find<Button>(o, "Windowed"));
@@ -360,11 +376,42 @@ public class MenuTests
         Click(Find<Button>(o, "1920x1080"));
         Assert.Equal((1920, 1080, FullScreenMode.Windowed), (Screen.width, Screen.height, Screen.fullScreenMode));
         Assert.StartsWith("Resolution", o.infoText.text);
+        Click(Find<Button>(o, "Default Resolution"));
+        Assert.Equal((2560, 1440, FullScreenMode.Windowed), (Screen.width, Screen.height, Screen.fullScreenMode));
 
         TestSupport.Slide(o.cursorSizeSliders[0], 0.25f);
         Click(Find<Button>(o, "Back"));
         Assert.Equal(Vector3.one * 1.75f, scene.menuCursor.transform.localScale);
         Assert.Equal(c[0].cursorColorInner, scene.menuCursor.transform.GetChild(0).GetComponent<RectOutline>().color);
+
+        // The menu cursor moves at player 1's cursor sensitivity: 0.7, then 2 once it has opened the options, pressed
+        // that slider at its centre (50), dragged it 80 units left (40) and pressed Back.
+        Transform cursor = scene.menuCursor.transform;
+        float Move(Vector2 delta)
+        {
+            float from = cursor.localPosition.x;
+            Host.SetValue(Mouse.current.delta, delta);
+            Host.RunFrames(1);
+            Host.SetValue(Mouse.current.delta, Vector2.zero);
+            return cursor.localPosition.x - from;
+        }
+        void Press(Component widget)
+        {
+            Host.Release(Mouse.current.leftButton);
+            Move(((Vector2)widget.transform.position - (Vector2)cursor.position) / cursor.parent.lossyScale.x / scene.menuCursor.sensitivity);
+            Host.Press(Mouse.current.leftButton);
+            Host.RunFrames(1);
+        }
+        Assert.Equal(70f, Move(new Vector2(100f, 0f)), 3);
+        Press(scene.optionsButton);
+        Host.RunFrames(120);
+        Press(o.cursorSensitivitySliders[0]);
+        Assert.Equal(2.5f, c[0].cursorSensitivity, 4);
+        Move(new Vector2(-80f / 0.7f, 0f));
+        Assert.Equal(2f, c[0].cursorSensitivity, 3);
+        Press(Find<Button>(o, "Back"));
+        Host.Release(Mouse.current.leftButton);
+        Assert.Equal(200f, Move(new Vector2(100f, 0f)), 1);
     }
 
     [Fact]
@@ -386,6 +433,8 @@ public class MenuTests
         Assert.Equal((new Vector2(3f, 4f), new Vector2(3f, 4f), new Vector2(0f, 120f), new Vector2(100f, 200f)), (input.MouseDelta, input.RotateDelta, input.ScrollDelta, input.CursorPosition));
         Host.SetValue(Mouse.current.delta, Vector2.zero);
         Host.SetValue(Mouse.current.scroll, Vector2.zero);
+        Host.SetValue(Host.AddGamepad().rightStick, new Vector2(0f, 1f)); // a rate per second: this frame's share
+        Assert.Equal(new Vector2(0f, 2250f) * Time.deltaTime, input.MouseDelta);
         log = "";
 
         var buttons = new[] { Keys.eKey, Keys.rKey, Keys.spaceKey, Mouse.current.middleButton, Mouse.current.leftButton, Mouse.current.rightButton, Keys.fKey, Keys.qKey, Keys.leftShiftKey };
@@ -405,9 +454,10 @@ public class MenuTests
     {
         GameScene scene = Loaded();
         Host.RunFrames(60);
-        Host.SetValue(Mouse.current.delta, new Vector2(0f, 100f));
-        Host.RunFrames(4);
-        Host.SetValue(Mouse.current.delta, Vector2.zero);
+        Gamepad pad = Host.AddGamepad();
+        Host.SetValue(pad.rightStick, new Vector2(0f, 1f)); // 2250 units a second: 412.5 up in 11 frames
+        Host.RunFrames(11);
+        Host.SetValue(pad.rightStick, Vector2.zero);
         Host.RunFrames(60);
         Assert.True(scene.playButton.Hovered);
         Assert.False(scene.twoPlayersButton.Hovered);

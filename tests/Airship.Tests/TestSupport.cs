@@ -17,17 +17,17 @@ public static class TestSupport
         Host.RunFrames(1);
     }
 
-    // A user's drag of a slider: it takes the value and tells its listeners (setting Value alone is silent).
-    public static void Slide(EasySlider slider, float value)
-    {
-        slider.Value = value;
-        slider.OnValueChanged.Invoke(slider.Value);
-    }
+    // A user's drag of a slider: pressed at its centre, dragged to the value's place along it (past its end for a value out of range).
+    public static void Slide(EasySlider slider, float value) => Drag(slider, (value - slider.minValue) / (slider.maxValue - slider.minValue), (slider as ColorPicker)?.ValueY ?? 0.5f);
 
-    // A user's drag of a colour picker's brightness.
-    public static void SlideY(ColorPicker picker, float value)
+    // A user's drag of a colour picker's brightness (up it), its saturation kept.
+    public static void SlideY(ColorPicker picker, float value) => Drag(picker, picker.Value, value);
+
+    static void Drag(EasySlider slider, float x, float y)
     {
-        picker.ValueY = value;
-        picker.OnValueChanged.Invoke(picker.Value);
+        Rect rect = ((RectTransform)slider.transform).rect;
+        Vector2 to = slider.transform.TransformPoint(new Vector2(rect.x + rect.width * x, rect.y + rect.height * y));
+        Host.SendPointerEvent(slider.gameObject, PointerEventType.Down, slider.transform.position);
+        Host.SendPointerEvent(slider.gameObject, PointerEventType.Drag, to);
     }
 }

@@ -231,8 +231,23 @@ public class ToolTests
         Inspect(extractor.transform.position);
         Assert.Same(extractor.cameraFocus, player.playerLook.transform.parent);
         float width = extractor.progressBar.rectTransform.sizeDelta.x;
-        Host.SendPointerEvent(extractor.canvas.GetComponentInChildren<Pigeon.Button>().gameObject, PointerEventType.Down);
-        Host.RunFrames(90);
+        // The player's cursor, moved at its sensitivity off Extract (on the world-space canvas, as the camera sees it) and back, clicks it.
+        Host.RunFrames(60);
+        Pigeon.Button extract = extractor.canvas.GetComponentInChildren<Pigeon.Button>();
+        Transform cursor = player.cursor.transform;
+        void Point(Vector2 to)
+        {
+            Host.SetValue(M.delta, (to - (Vector2)cursor.position) / cursor.parent.lossyScale.x / player.cursorSensitivity);
+            Host.RunFrames(1);
+            Host.SetValue(M.delta, Vector2.zero);
+            Near(to, cursor.position, 0.5f);
+        }
+        Point(new Vector2(1500f, 800f));
+        Assert.False(extract.Hovered);
+        Point(player.playerLook.camera.WorldToScreenPoint(extract.transform.position));
+        Assert.True(extract.Hovered);
+        Tap(M.leftButton);
+        Host.RunFrames(88);
         Assert.InRange(extractor.progressBar.rectTransform.sizeDelta.x, 0.2f * width, 0.8f * width);
         Host.RunFrames(100);
         Assert.False(tree);

@@ -129,7 +129,7 @@ public class InputManager : MonoBehaviour, PlayerControls.IPlayerActions
 
     void PlayerControls.IPlayerActions.OnMouseDelta(InputAction.CallbackContext context)
     {
-        MouseDelta = gamepad ?  context.ReadValue<Vector2>() * Time.deltaTime : context.ReadValue<Vector2>();
+        MouseDelta = context.control?.device is Gamepad ?  context.ReadValue<Vector2>() * Time.deltaTime : context.ReadValue<Vector2>();
     }
 
     public void OnRotate(InputAction.CallbackContext context)

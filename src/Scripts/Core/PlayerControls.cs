@@ -16,7 +16,9 @@ public class PlayerControls : IInputActionCollection, IDisposable
         m_Player_Movement = m_Player.AddAction("Movement");
         m_Player_Movement.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/w").With("Down", "<Keyboard>/s").With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d");
         m_Player_Movement.AddBinding("<Gamepad>/leftStick");
-        m_Player_MouseDelta = AddAction("MouseDelta", "<Mouse>/delta", "<Gamepad>/rightStick");
+        m_Player_MouseDelta = AddAction("MouseDelta", "<Mouse>/delta");
+        // A rate per second (InputManager takes each frame's share): a second of full stick at the default look sensitivity, 2250 * 0.04, turns the camera 90 degrees.
+        m_Player_MouseDelta.AddBinding("<Gamepad>/rightStick", processors: "scaleVector2(x=2250,y=2250)");
         m_Player_Rotate = AddAction("Rotate", "<Mouse>/delta", "<Gamepad>/rightStick");
         m_Player_PrimaryInteract = AddAction("PrimaryInteract", "<Keyboard>/e", "<Gamepad>/buttonWest");
         m_Player_SecondaryInteract = AddAction("SecondaryInteract", "<Keyboard>/r", "<Gamepad>/rightShoulder");

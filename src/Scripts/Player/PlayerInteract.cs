@@ -266,6 +266,7 @@ public class PlayerInteract : MonoBehaviour
 
     private void Update()
     {
+        cursor.sensitivity = cursorSensitivity;
         SetCrosshair();
 
         // Set interaction info position

@@ -65,6 +65,7 @@ public class StartMenu : MonoBehaviour
     public void SetCursorSettings()
     {
         cursor.transform.localScale = Vector3.one * OptionsMenu.playerControls[0].cursorSize;
+        cursor.sensitivity = OptionsMenu.playerControls[0].cursorSensitivity;
         cursor.GetComponent<Graphic>().color = OptionsMenu.playerControls[0].cursorColorOuter;
         cursor.transform.GetChild(0).GetComponent<Graphic>().color = OptionsMenu.playerControls[0].cursorColorInner;
     }
