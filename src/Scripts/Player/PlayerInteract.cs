@@ -262,6 +262,7 @@ public class PlayerInteract : MonoBehaviour
 
     private void Update()
     {
+        cursor.sensitivity = cursorSensitivity;
         SetCrosshair();
 
         // Set interaction info position
