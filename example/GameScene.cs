@@ -105,7 +105,7 @@ public class GameScene
         sky = Root("Sky").AddComponent<AtmosPad>();
         BuildOptions();
         Button("Quit", pause, V(0f, -200f), optionsMenu.Quit);
-        Button("Options", pause, V(0f, 0f), () => optionsMenu.gameObject.SetActive(true));
+        Button("Options", pause, V(0f, 0f), () => { optionsMenu.gameObject.SetActive(true); OptionsMenu.menuPlayerInteract.cursor.Setup(optionsMenu.GetComponent<Canvas>()); });
 
         GameObject menuCamera = Root("Start Menu Camera");
         Camera camera = menuCamera.AddComponent<Camera>();
@@ -198,7 +198,7 @@ public class GameScene
         Button("Default Resolution", canvas, V(750f, -250f), () => { o.SetInfoResolution(); o.SetResolutionToDefault(); });
         Button("Fullscreen", canvas, V(1400f, -400f), () => { o.SetInfoScreenMode(); o.SetFullscreenMode((int)FullScreenMode.FullScreenWindow); });
         Button("Windowed", canvas, V(1400f, -550f), () => { o.SetInfoScreenMode(); o.SetFullscreenMode((int)FullScreenMode.Windowed); });
-        Button("Back", canvas, V(1400f, -700f), () => { canvas.gameObject.SetActive(false); if (startMenu) { startMenu.SetCursorSettings(); menuCursor.Setup(startMenu.canvas); } });
+        Button("Back", canvas, V(1400f, -700f), () => { canvas.gameObject.SetActive(false); if (startMenu) { startMenu.SetCursorSettings(); menuCursor.Setup(startMenu.canvas); } else if (OptionsMenu.menuPlayerInteract) OptionsMenu.menuPlayerInteract.cursor.Setup(pauseMenu); });
     }
 
     internal static ProceduralIslands World(GameObject go)

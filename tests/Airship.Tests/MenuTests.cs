@@ -346,6 +346,13 @@ public class MenuTests
         Assert.True(o.gameObject.activeSelf);
         Assert.Equal(20f, o.lookSensitivitySliders[0].Value, 3);
         Assert.Equal(20f, o.cursorSensitivitySliders[0].Value, 3);
+        // The pause menu's opener takes its cursor into the options: pressed at a slider's centre, it sets it to 50.
+        Host.RunFrames(60);
+        Host.SetValue(Mouse.current.delta, ((Vector2)o.zoomSensitivitySliders[0].transform.position - (Vector2)player.cursor.transform.position) / player.cursor.transform.parent.lossyScale.x / player.cursorSensitivity);
+        Host.RunFrames(1);
+        Host.SetValue(Mouse.current.delta, Vector2.zero);
+        TestSupport.Tap(Mouse.current.leftButton);
+        Assert.Equal(50f, o.zoomSensitivitySliders[0].Value, 0);
 
         // Rope quality: every rope is set up again (a tether from its host end).
         GameObject parts = UnityEngine.Object.Instantiate(scene.partSpawnerPrefab, FloatingWorldOrigin.origin);
