@@ -488,7 +488,7 @@ public class AirshipTests
     {
         Begin();
         Random.InitState(7);
-        scene.rockFields.GenerateRockField(new Vector2Int(3, 3));
+        scene.rockFields.GenerateRockField(new Vector2Int(1, 1));
         FloatingRigidbody rock = null;
         for (int i = 0; i < 600 && !rock; i++)
         {

@@ -111,6 +111,16 @@ public class WorldTests
         Shown(far, false);
         Assert.Equal(near, Around(Vector2Int.zero).Select(c => Chunks[c]));
         Shown(near, true);
+
+        // A rock field and a rock island that finish out of the player's view stay hidden until the player comes.
+        Vector2Int field = new Vector2Int(-3, 0), rock = new Vector2Int(-3, 1);
+        scene.rockFields.GenerateRockField(field);
+        scene.world.GenerateRockIsland(rock);
+        RunUntil(() => Loaded(field) && Loaded(rock));
+        IChunkObject[] late = { Chunks[field], Chunks[rock] };
+        Shown(late, false);
+        Walk(player, field);
+        Shown(late, true);
     }
 
     [Fact]
@@ -236,6 +246,8 @@ public class WorldTests
         Assert.IsType<EmptyChunkObject>(Chunks[second]);
         RunUntil(() => Chunks[second] is RockField);
         Host.RunFrames(2); // a fixed step for the last rock's spin
+        Walk(player, first); // finished out of view, the first field shows once the player is back
+        Host.RunFrames(2);
 
         foreach (Vector2Int c in new[] { first, second })
         {

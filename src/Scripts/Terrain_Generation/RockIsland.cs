@@ -114,6 +114,8 @@ public class RockIsland : IChunkObject
         gameObject.AddComponent<MeshCollider>().convex = true;
 
         ProceduralIslands.chunks[Coordinate] = this;
+        if (!ProceduralIslands.instance.activeChunks.Contains(Coordinate))
+            SetActive(false);
 
         ProceduralIslands.instance.proceduralRocks.GenerateRocksOnIsland(this, mesh, rockColor, rockIslandColorWeight, rockDensity, size.magnitude);
 

@@ -189,6 +189,8 @@ public class RockFieldGenerator : MonoBehaviour
         }
 
         ProceduralIslands.chunks[coordinate] = rockField;
+        if (!ProceduralIslands.instance.activeChunks.Contains(coordinate))
+            rockField.SetActive(false);
 
         generating = false;
     }
