@@ -387,12 +387,14 @@ public class WorldTests
         TestSupport.Tap(Keyboard.current.leftShiftKey);
         Assert.True(scene.ui.activeSelf);
 
-        g.SetRandomSettings();
+        Host.SendPointerEvent(scene.randomSettingsButton.gameObject, PointerEventType.Down);
         Island.Settings s = g.islandSettings;
         Assert.Equal(new[] { g.sliderSize.Value, g.sliderOctaves.Value, g.sliderScale.Value }, new[] { s.size.x, s.octaves, s.scale });
         Assert.True(s.size.x >= 10 && s.size.x <= 40 && s.octaves >= 1 && s.octaves <= 8 && s.vertices == Mathf.RoundToInt(s.size.magnitude * g.vertexDensity));
         g.SetRandomSeed();
         Assert.Equal(g.sliderSeed.Value, s.seed);
+        Island.Settings.ColorMap map = Generate(scene).settings.colorMap;
+        Assert.Equal(new[] { map.a, map.b, map.c }, g.colorSliders.Select(p => p.GetColor()));
 
         g.random = true;
         Assert.InRange(Generate(scene).settings.size.x, scene.world.minIslandSize, scene.world.maxIslandSize);

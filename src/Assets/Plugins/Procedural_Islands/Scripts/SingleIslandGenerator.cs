@@ -113,19 +113,19 @@ public class SingleIslandGenerator : MonoBehaviour
         float h, s, v;
         Color.RGBToHSV(islandSettings.colorMap.a, out h, out s, out v);
         colorSliders[0].hueSlider.Value = h;
-        colorSliders[0].hueSlider.OnValueChanged?.Invoke(colorSliders[0].hueSlider.Value);
         colorSliders[0].Value = s;
         colorSliders[0].ValueY = v;
+        colorSliders[0].hueSlider.OnValueChanged?.Invoke(colorSliders[0].hueSlider.Value);
         Color.RGBToHSV(islandSettings.colorMap.b, out h, out s, out v);
         colorSliders[1].hueSlider.Value = h;
-        colorSliders[1].hueSlider.OnValueChanged?.Invoke(colorSliders[1].hueSlider.Value);
         colorSliders[1].Value = s;
         colorSliders[1].ValueY = v;
+        colorSliders[1].hueSlider.OnValueChanged?.Invoke(colorSliders[1].hueSlider.Value);
         Color.RGBToHSV(islandSettings.colorMap.c, out h, out s, out v);
         colorSliders[2].hueSlider.Value = h;
-        colorSliders[2].hueSlider.OnValueChanged?.Invoke(colorSliders[2].hueSlider.Value);
         colorSliders[2].Value = s;
         colorSliders[2].ValueY = v;
+        colorSliders[2].hueSlider.OnValueChanged?.Invoke(colorSliders[2].hueSlider.Value);
     }
 
     public void SetRandomSeed()
