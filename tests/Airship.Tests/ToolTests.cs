@@ -238,6 +238,7 @@ public class ToolTests
         Assert.False(tree);
         Resource wood = extractor.GetComponentInChildren<Resource>();
         Assert.Equal(Resource.Type.Wood, wood.type);
+        Assert.Contains(wood.gameObject, ProceduralIslands.cleanupList);
         Assert.Same(body, wood.Rigidbody);
         Assert.Same(connection.GetComponent<Rigidbody>(), connection.Rigidbody);
         OnOrigin(connection);

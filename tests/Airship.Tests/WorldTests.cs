@@ -293,32 +293,40 @@ public class WorldTests
     public void W7_CleanupDropsFallenAndFar_KeepsNearAndStationShips()
     {
         GameScene scene = GameScene.Build();
-        Transform player = scene.StartGame();
-        GameObject Spawn(Vector3 offset, GameObject go)
+        Transform player = scene.StartGame(), view = player.GetComponent<PlayerInteract>().cameraTransform;
+        Host.RunFrames(30);
+        // The player picks the object up from the crosshair ray and drops it with Q; once eased down, it is moved off by the offset.
+        GameObject Left(Vector3 offset, GameObject go)
         {
+            go.transform.position = view.position + view.forward * 2f;
+            TestSupport.Tap(Mouse.current.leftButton);
+            TestSupport.Tap(Keyboard.current.qKey);
+            Host.RunFrames(25);
             go.transform.localPosition = player.localPosition + offset;
             return go;
         }
         GameObject[] Airship(Vector3 offset, bool active)
         {
-            Transform spawner = Spawn(offset, UnityEngine.Object.Instantiate(scene.partSpawnerPrefab, FloatingWorldOrigin.origin)).transform;
+            Transform spawner = UnityEngine.Object.Instantiate(scene.partSpawnerPrefab, FloatingWorldOrigin.origin).transform;
             RespawnStation station = spawner.GetComponentInChildren<RespawnStation>();
             Engine engine = spawner.GetComponentInChildren<Engine>();
+            Left(offset, station.gameObject);
+            Left(offset, engine.gameObject);
             AirshipGroup.CreateGroup(station).AddPart(engine);
             station.isActive = active;
             return new[] { station.gameObject, engine.gameObject };
         }
-        Vector2Int fieldChunk = new Vector2Int(40, 40);
-        scene.rockFields.GenerateRockField(fieldChunk);
-        RunUntil(() => Loaded(fieldChunk));
 
         GameObject Wood() => Resource.SpawnResource(Resource.Type.Wood).gameObject;
-        GameObject[] keep = Airship(new Vector3(3000f, 0f, 0f), true).Append(Spawn(new Vector3(100f, 0f, 0f), Wood())).ToArray();
-        GameObject[] drop = Airship(new Vector3(0f, 0f, -3000f), false).Concat(new[] { Spawn(Vector3.down * 600f, Wood()), Spawn(Vector3.right * 2000f, Wood()), ((RockField)Chunks[fieldChunk]).rocks[0] }).ToArray();
-        ProceduralIslands.cleanupList.AddRange(keep.Concat(drop));
-        scene.world.StartCoroutine(scene.world.CleanupObjects());
+        GameObject[] keep = Airship(new Vector3(3000f, 0f, 0f), true).Append(Left(Vector3.right * 100f, Left(Vector3.zero, Wood()))).ToArray();
+        GameObject[] drop = Airship(new Vector3(0f, 0f, -3000f), false).Concat(new[] { Left(Vector3.down * 600f, Wood()), Left(Vector3.right * 2000f, Wood()) }).ToArray();
+        Assert.Equal(keep.Concat(drop), ProceduralIslands.cleanupList);
         Host.RunFrames(keep.Length + drop.Length + 1);
+        Assert.All(keep.Concat(drop), go => Assert.True(go));
 
+        // Walking on unloads the chunks behind: a cleanup pass runs over what was left.
+        Walk(player, new Vector2Int(-1, 0));
+        Host.RunFrames(keep.Length + drop.Length + 1);
         Assert.All(keep, go => Assert.True(go));
         Assert.All(drop, go => Assert.True(go == null));
         Assert.Equal(keep, ProceduralIslands.cleanupList);

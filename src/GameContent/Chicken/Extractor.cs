@@ -174,6 +174,7 @@ public class Extractor : AirshipPart, IInspectable {
 
     public void SpawnResource() {
         var resource = Resource.SpawnResource(connectedExtractable.type, transform);
+        ProceduralIslands.cleanupList.Add(resource.gameObject);
         resource.transform.localPosition = Vector3.up;
         resource.AttachManually(transform, rigidbody);
     }

@@ -213,6 +213,8 @@ public class Collectable : MonoBehaviour, ICollectable, IVolatileRigidbody, IInt
     {
         EnableColliders(true);
         transform.SetParent(FloatingWorldOrigin.origin);
+        if (!ProceduralIslands.cleanupList.Contains(gameObject))
+            ProceduralIslands.cleanupList.Add(gameObject);
         OnPlace();
         Vector3 startPosition = transform.localPosition;
         float startScale = transform.localScale.x;

@@ -267,6 +267,8 @@ public class AirshipPart : Collectable, IAirshipPart
         {
             transform.SetParent(FloatingWorldOrigin.origin);
         }
+        if (!ProceduralIslands.cleanupList.Contains(gameObject))
+            ProceduralIslands.cleanupList.Add(gameObject);
         OnPlace();
         Vector3 startPosition = transform.localPosition;
         float startScale = transform.localScale.x;

@@ -62,6 +62,7 @@ public class ProceduralIslands : MonoBehaviour {
     // ---------------------------------
 
     public static List<GameObject> cleanupList = new List<GameObject>();
+    private bool cleaningUp;
 
     private void Awake() {
         instance = this;
@@ -168,6 +169,8 @@ public class ProceduralIslands : MonoBehaviour {
                     
                     activeChunks.RemoveAt(i);
                     i--;
+                    if (!cleaningUp)
+                        StartCoroutine(CleanupObjects());
                 }
             }
         }
@@ -473,12 +476,13 @@ public class ProceduralIslands : MonoBehaviour {
     }
     
     public IEnumerator CleanupObjects() {
+        cleaningUp = true;
         int i = cleanupList.Count - 1;
         
         while (i >= 0) {
             GameObject obj = cleanupList[i];
 
-            if (!IsObjectClean(obj)) {
+            if (!obj || !IsObjectClean(obj)) {
                 cleanupList.Remove(obj);
                 Destroy(obj);
             }
@@ -487,6 +491,7 @@ public class ProceduralIslands : MonoBehaviour {
             yield return null;
             i--;
         }
+        cleaningUp = false;
     }
     
     bool IsObjectClean(GameObject gameObject) {
