@@ -14,11 +14,11 @@ public class ToolTests
     PlayerInteract player;
 
     // The game started from its menu; the player on a deck above the island's trees, with the sensitivities the options assign.
-    void Begin()
+    void Begin(float height = 30f)
     {
         scene = GameScene.Build();
         Transform body = scene.StartGame();
-        body.localPosition += Vector3.up * 30f;
+        body.localPosition += Vector3.up * height;
         Obj("Deck", body.position + Vector3.down * 21f, 40f);
         OptionsMenu.AssignControlValues(0);
         Host.RunFrames(30);
@@ -164,7 +164,8 @@ public class ToolTests
     [Fact]
     public void ResourcesSpawnByTypeAndArePlacedOnAPartOrDropped()
     {
-        Begin();
+        Begin(1200f);
+        Assert.True(FloatingWorldOrigin.origin.position.magnitude > 1000f);
         ResearchStation station = Part<ResearchStation>(0f);
         var types = (Resource.Type[])Enum.GetValues(typeof(Resource.Type));
         Resource[] spawned = types.Select(t => Resource.SpawnResource(t)).ToArray();
@@ -180,13 +181,15 @@ public class ToolTests
         Assert.Null(player.currentCollectable);
         Assert.Same(station.transform, wood.transform.parent);
         Assert.Same(station.GetComponent<Rigidbody>(), wood.Rigidbody);
-        Assert.Equal(station.transform.position.z - 0.705f, wood.transform.position.z, 2);
+        Assert.Equal(station.transform.position.z - 0.705f, wood.transform.position.z, 0.005f);
 
         Click(fiber.transform.position);
+        Vector3 at = fiber.transform.position;
         Tap(K.qKey);
         Host.RunFrames(30);
         Assert.Null(player.currentCollectable);
         Assert.Same(fiber.GetComponent<Rigidbody>(), fiber.Rigidbody);
+        Near(at, fiber.transform.position, 0.5f);
     }
 
     [Fact]
@@ -314,7 +317,7 @@ public class ToolTests
     [Fact]
     public void TetherRefusedTooFarDropsAndFreesATreeOnlyWithEnoughMass()
     {
-        Begin();
+        Begin(1200f);
         Extractor extractor = Part<Extractor>(5f);
         Tether connection = extractor.connectionTether;
         Extractable tree = Tree(-6f, 0f);
@@ -330,10 +333,12 @@ public class ToolTests
         Walk(start);
         Click(connection.transform.position);
         Assert.Null(extractor.connectedExtractable);
+        Vector3 at = connection.transform.position;
         Tap(K.qKey);
         Assert.False(player.lineRect.gameObject.activeSelf);
         Host.RunFrames(25);
         Assert.Same(connection.GetComponent<Rigidbody>(), connection.Rigidbody);
+        Near(at, connection.transform.position, 0.5f);
         OnOrigin(connection);
         Click(connection.transform.position);
         Place(side);

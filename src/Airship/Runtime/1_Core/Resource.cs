@@ -190,7 +190,7 @@ public class Resource : Collectable
         Disable();
         SetRendererMaterialsToDefault();
         UnsubscribeToVolatileRigidbody();
-        placeCoroutine = PlacePart(transform.position, transform.rotation);
+        placeCoroutine = PlacePart(transform.localPosition, transform.localRotation);
         StartCoroutine(placeCoroutine);
         playerInteract.lineRect.gameObject.SetActive(false);
         playerInteract.lineRightText.gameObject.SetActive(false);

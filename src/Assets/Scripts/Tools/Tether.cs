@@ -431,7 +431,7 @@ public class Tether : Collectable, IRope
 
         UnsubscribeToVolatileRigidbody();
 
-        placeCoroutine = PlacePart(transform.position, transform.rotation, FloatingWorldOrigin.origin);
+        placeCoroutine = PlacePart(transform.localPosition, transform.localRotation, FloatingWorldOrigin.origin);
         StartCoroutine(placeCoroutine);
 
         playerInteract.lineRect.gameObject.SetActive(false);
