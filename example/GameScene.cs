@@ -419,7 +419,7 @@ public class GameScene
         PlatformBalloon balloon = balloonObject.AddComponent<PlatformBalloon>();
         balloon.mass = 1f;
         balloon.drag = 1f;
-        balloon.upwardForce = 15f;
+        balloon.upwardForce = 25f;
         balloon.topRopeLength = 3f;
         balloon.elasticity = 0.5f;
         balloon.topLineRenderer = Line("Top Rope", balloonObject.transform);

@@ -57,9 +57,9 @@ public class AirshipTests
 
     static void Drop() => TestSupport.Tap(Keyboard.current.qKey);
 
-    void Pick(Component part, float above = 0f)
+    void Pick(Component part)
     {
-        Aim(part.transform.position + Vector3.up * above);
+        Aim(part.transform.position);
         Click();
         Assert.True(((Collectable)part).heldByPlayer, part.name + " was not picked up");
     }
@@ -461,19 +461,6 @@ public class AirshipTests
         GameObject platform = balloon.basePlatform.gameObject;
         Base();
         Pick(balloon);
-        Assert.True(Preview(research, Vector3.up));
-        Click();
-        Assert.False(balloon.heldByPlayer);
-        Assert.True(platform.activeSelf && balloon.topLineRenderer.enabled);
-        Assert.Same(balloon.GetComponent<Rigidbody>(), balloon.Rigidbody);
-        Host.RunFrames(90);
-        Vector3 hook = balloon.hook.position;
-        Assert.InRange(balloon.transform.position.y - hook.y, 2.5f, 3.5f);
-        Assert.True(platform.transform.position.y < hook.y);
-        Near(Face(research, Vector3.up) - FloatingWorldOrigin.origin.position, balloon.bottomRope.endPosition, 0.1f);
-
-        Pick(balloon, 0.4f);
-        Assert.False(platform.activeSelf || balloon.topLineRenderer.enabled);
         Aim(player.position + new Vector3(0f, -3f, -3f));
         Assert.True(pi.RaycastFromCamera(out RaycastHit ground));
         Click();
@@ -481,6 +468,21 @@ public class AirshipTests
         Near(ground.point + ground.normal * 0.5f, balloon.transform.position);
         Assert.NotNull(balloon.GetComponent<Rigidbody>());
         Assert.True(platform.activeSelf);
+
+        Pick(balloon);
+        Assert.False(platform.activeSelf || balloon.topLineRenderer.enabled);
+        Assert.True(Preview(research, Vector3.up));
+        float y = research.transform.position.y;
+        Click();
+        Assert.False(balloon.heldByPlayer);
+        Assert.True(platform.activeSelf && balloon.topLineRenderer.enabled);
+        Assert.Same(balloon.GetComponent<Rigidbody>(), balloon.Rigidbody);
+        // It lifts its body and its platform: the floating airship it is tied to does not sink.
+        Host.RunFrames(180);
+        Vector3 hook = balloon.hook.position;
+        Assert.InRange(balloon.transform.position.y - hook.y, 2.5f, 3.5f);
+        Assert.True(platform.transform.position.y < hook.y && research.transform.position.y >= y);
+        Near(Face(research, Vector3.up) - FloatingWorldOrigin.origin.position, balloon.bottomRope.endPosition, 0.1f);
     }
 
     [Fact]
