@@ -111,6 +111,16 @@ public class WorldTests
         Shown(far, false);
         Assert.Equal(near, Around(Vector2Int.zero).Select(c => Chunks[c]));
         Shown(near, true);
+
+        // A rock field and a rock island that finish out of the player's view stay hidden until the player comes.
+        Vector2Int field = new Vector2Int(-3, 0), rock = new Vector2Int(-3, 1);
+        scene.rockFields.GenerateRockField(field);
+        scene.world.GenerateRockIsland(rock);
+        RunUntil(() => Loaded(field) && Loaded(rock));
+        IChunkObject[] late = { Chunks[field], Chunks[rock] };
+        Shown(late, false);
+        Walk(player, field);
+        Shown(late, true);
     }
 
     [Fact]
@@ -236,6 +246,8 @@ public class WorldTests
         Assert.IsType<EmptyChunkObject>(Chunks[second]);
         RunUntil(() => Chunks[second] is RockField);
         Host.RunFrames(2); // a fixed step for the last rock's spin
+        Walk(player, first); // finished out of view, the first field shows once the player is back
+        Host.RunFrames(2);
 
         foreach (Vector2Int c in new[] { first, second })
         {
@@ -281,32 +293,40 @@ public class WorldTests
     public void W7_CleanupDropsFallenAndFar_KeepsNearAndStationShips()
     {
         GameScene scene = GameScene.Build();
-        Transform player = scene.StartGame();
-        GameObject Spawn(Vector3 offset, GameObject go)
+        Transform player = scene.StartGame(), view = player.GetComponent<PlayerInteract>().cameraTransform;
+        Host.RunFrames(30);
+        // The player picks the object up from the crosshair ray and drops it with Q; once eased down, it is moved off by the offset.
+        GameObject Left(Vector3 offset, GameObject go)
         {
+            go.transform.position = view.position + view.forward * 2f;
+            TestSupport.Tap(Mouse.current.leftButton);
+            TestSupport.Tap(Keyboard.current.qKey);
+            Host.RunFrames(25);
             go.transform.localPosition = player.localPosition + offset;
             return go;
         }
         GameObject[] Airship(Vector3 offset, bool active)
         {
-            Transform spawner = Spawn(offset, UnityEngine.Object.Instantiate(scene.partSpawnerPrefab, FloatingWorldOrigin.origin)).transform;
+            Transform spawner = UnityEngine.Object.Instantiate(scene.partSpawnerPrefab, FloatingWorldOrigin.origin).transform;
             RespawnStation station = spawner.GetComponentInChildren<RespawnStation>();
             Engine engine = spawner.GetComponentInChildren<Engine>();
+            Left(offset, station.gameObject);
+            Left(offset, engine.gameObject);
             AirshipGroup.CreateGroup(station).AddPart(engine);
             station.isActive = active;
             return new[] { station.gameObject, engine.gameObject };
         }
-        Vector2Int fieldChunk = new Vector2Int(40, 40);
-        scene.rockFields.GenerateRockField(fieldChunk);
-        RunUntil(() => Loaded(fieldChunk));
 
         GameObject Wood() => Resource.SpawnResource(Resource.Type.Wood).gameObject;
-        GameObject[] keep = Airship(new Vector3(3000f, 0f, 0f), true).Append(Spawn(new Vector3(100f, 0f, 0f), Wood())).ToArray();
-        GameObject[] drop = Airship(new Vector3(0f, 0f, -3000f), false).Concat(new[] { Spawn(Vector3.down * 600f, Wood()), Spawn(Vector3.right * 2000f, Wood()), ((RockField)Chunks[fieldChunk]).rocks[0] }).ToArray();
-        ProceduralIslands.cleanupList.AddRange(keep.Concat(drop));
-        scene.world.StartCoroutine(scene.world.CleanupObjects());
+        GameObject[] keep = Airship(new Vector3(3000f, 0f, 0f), true).Append(Left(Vector3.right * 100f, Left(Vector3.zero, Wood()))).ToArray();
+        GameObject[] drop = Airship(new Vector3(0f, 0f, -3000f), false).Concat(new[] { Left(Vector3.down * 600f, Wood()), Left(Vector3.right * 2000f, Wood()) }).ToArray();
+        Assert.Equal(keep.Concat(drop), ProceduralIslands.cleanupList);
         Host.RunFrames(keep.Length + drop.Length + 1);
+        Assert.All(keep.Concat(drop), go => Assert.True(go));
 
+        // Walking on unloads the chunks behind: a cleanup pass runs over what was left.
+        Walk(player, new Vector2Int(-1, 0));
+        Host.RunFrames(keep.Length + drop.Length + 1);
         Assert.All(keep, go => Assert.True(go));
         Assert.All(drop, go => Assert.True(go == null));
         Assert.Equal(keep, ProceduralIslands.cleanupList);
@@ -375,12 +395,14 @@ public class WorldTests
         TestSupport.Tap(Keyboard.current.leftShiftKey);
         Assert.True(scene.ui.activeSelf);
 
-        g.SetRandomSettings();
+        Host.SendPointerEvent(scene.randomSettingsButton.gameObject, PointerEventType.Down);
         Island.Settings s = g.islandSettings;
         Assert.Equal(new[] { g.sliderSize.Value, g.sliderOctaves.Value, g.sliderScale.Value }, new[] { s.size.x, s.octaves, s.scale });
         Assert.True(s.size.x >= 10 && s.size.x <= 40 && s.octaves >= 1 && s.octaves <= 8 && s.vertices == Mathf.RoundToInt(s.size.magnitude * g.vertexDensity));
         g.SetRandomSeed();
         Assert.Equal(g.sliderSeed.Value, s.seed);
+        Island.Settings.ColorMap map = Generate(scene).settings.colorMap;
+        Assert.Equal(new[] { map.a, map.b, map.c }, g.colorSliders.Select(p => p.GetColor()));
 
         g.random = true;
         Assert.InRange(Generate(scene).settings.size.x, scene.world.minIslandSize, scene.world.maxIslandSize);
