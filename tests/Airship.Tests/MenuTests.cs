@@ -348,9 +348,7 @@ public class MenuTests
         Assert.Equal(20f, o.cursorSensitivitySliders[0].Value, 3);
         // The pause menu's opener takes its cursor into the options: pressed at a slider's centre, it sets it to 50.
         Host.RunFrames(60);
-        Host.SetValue(Mouse.current.delta, ((Vector2)o.zoomSensitivitySliders[0].transform.position - (Vector2)player.cursor.transform.position) / player.cursor.transform.parent.lossyScale.x / player.cursorSensitivity);
-        Host.RunFrames(1);
-        Host.SetValue(Mouse.current.delta, Vector2.zero);
+        TestSupport.Point(player.cursor.transform, o.zoomSensitivitySliders[0].transform.position, player.cursorSensitivity);
         TestSupport.Tap(Mouse.current.leftButton);
         Assert.Equal(50f, o.zoomSensitivitySliders[0].Value, 0);
 
@@ -426,7 +424,7 @@ public class MenuTests
         void Press(Component widget)
         {
             Host.Release(Mouse.current.leftButton);
-            Move(((Vector2)widget.transform.position - (Vector2)cursor.position) / cursor.parent.lossyScale.x / scene.menuCursor.sensitivity);
+            TestSupport.Point(cursor, widget.transform.position, scene.menuCursor.sensitivity);
             Host.Press(Mouse.current.leftButton);
             Host.RunFrames(1);
         }

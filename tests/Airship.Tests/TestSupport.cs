@@ -1,5 +1,6 @@
 using Pigeon;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using Xunit;
 
@@ -15,6 +16,14 @@ public static class TestSupport
         Host.RunFrames(1);
         Host.Release(button);
         Host.RunFrames(1);
+    }
+
+    // A user's mouse move that puts a UI cursor, moving at its sensitivity, on a screen point.
+    public static void Point(Transform cursor, Vector2 to, float sensitivity)
+    {
+        Host.SetValue(Mouse.current.delta, (to - (Vector2)cursor.position) / cursor.parent.lossyScale.x / sensitivity);
+        Host.RunFrames(1);
+        Host.SetValue(Mouse.current.delta, Vector2.zero);
     }
 
     // A user's drag of a slider: pressed at its centre, dragged to the value's place along it (past its end for a value out of range).

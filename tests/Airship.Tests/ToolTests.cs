@@ -240,9 +240,7 @@ public class ToolTests
         Transform cursor = player.cursor.transform;
         void Point(Vector2 to)
         {
-            Host.SetValue(M.delta, (to - (Vector2)cursor.position) / cursor.parent.lossyScale.x / player.cursorSensitivity);
-            Host.RunFrames(1);
-            Host.SetValue(M.delta, Vector2.zero);
+            TestSupport.Point(cursor, to, player.cursorSensitivity);
             Near(to, cursor.position, 0.5f);
         }
         Point(new Vector2(1500f, 800f));
