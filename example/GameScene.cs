@@ -21,7 +21,7 @@ public class GameScene
     public StartMenu startMenu;
     public UICursor menuCursor;
     public OutlineThicknessButton playButton, twoPlayersButton, threePlayersButton, backButton, optionsButton, quitButton;
-    public OptionsMenu optionsMenu;
+    public OptionsMenu optionsMenu, pauseOptions; // the start menu's options page and the pause canvas's options
     public MassiveCloudsPhysicsCloud clouds;
     public AtmosPad sky;
     public GameObject playerPrefab, partSpawnerPrefab;
@@ -103,9 +103,10 @@ public class GameScene
 
         clouds = Root("Clouds").AddComponent<MassiveCloudsPhysicsCloud>();
         sky = Root("Sky").AddComponent<AtmosPad>();
-        BuildOptions();
-        Button("Quit", pause, V(0f, -200f), optionsMenu.Quit);
-        Button("Options", pause, V(0f, 0f), () => { optionsMenu.gameObject.SetActive(true); OptionsMenu.menuPlayerInteract.cursor.Setup(optionsMenu.GetComponent<Canvas>()); });
+        pauseOptions = BuildOptions(pause, Vector2.zero);
+        pauseOptions.gameObject.SetActive(false);
+        Button("Quit", pause, V(0f, -200f), pauseOptions.Quit);
+        Button("Options", pause, V(0f, 725f), () => pauseOptions.gameObject.SetActive(true));
 
         GameObject menuCamera = Root("Start Menu Camera");
         Camera camera = menuCamera.AddComponent<Camera>();
@@ -117,19 +118,21 @@ public class GameScene
         startMenu.cameraRotations = new[] { new Vector3(20f, 0f, 0f), new Vector3(10f, -40f, 0f) };
         startMenu.cameraTransformSpeed = 1f;
         startMenu.ResetCamera();
-        startMenu.menuLength = -3840f;
+        startMenu.menuLength = 3840f;
         startMenu.mainMenuIndex = -1;
         startMenu.playerSelectedAnimateSpeed = 1f;
-        RectTransform canvas = Canvas(Root("Start Menu Canvas"));
+        // On the camera: the start menu goes with it when the game starts.
+        RectTransform canvas = Canvas(Obj("Start Menu Canvas", menuCamera.transform, 5));
         startMenu.canvas = canvas.GetComponent<Canvas>();
         startMenu.menuMove = Rect("Menus", canvas, Vector2.zero, V(3840f, 2160f));
-        playButton = Button("Play", startMenu.menuMove, V(-3840f, 400f), startMenu.SpawnSinglePlayer);
-        twoPlayersButton = Button("Two Players", startMenu.menuMove, V(-3840f, 200f), () => { startMenu.SetMenuIndex(0); startMenu.BeginPairingPlayers(false); });
-        threePlayersButton = Button("Three Players", startMenu.menuMove, V(-3840f, 0f), () => { startMenu.SetMenuIndex(0); startMenu.BeginPairingPlayers(true); });
+        playButton = Button("Play", startMenu.menuMove, V(3840f, 400f), startMenu.SpawnSinglePlayer);
+        twoPlayersButton = Button("Two Players", startMenu.menuMove, V(3840f, 200f), () => { startMenu.SetMenuIndex(0); startMenu.BeginPairingPlayers(false); });
+        threePlayersButton = Button("Three Players", startMenu.menuMove, V(3840f, 0f), () => { startMenu.SetMenuIndex(0); startMenu.BeginPairingPlayers(true); });
         startMenu.twoPlayersButton = twoPlayersButton.gameObject;
         startMenu.threePlayersButton = threePlayersButton.gameObject;
-        optionsButton = Button("Options", startMenu.menuMove, V(-3840f, -200f), () => { startMenu.SetMenuIndex(-2); startMenu.StartCameraTransformCoroutine(1); optionsMenu.gameObject.SetActive(true); menuCursor.Setup(optionsMenu.GetComponent<Canvas>()); });
-        quitButton = Button("Quit", startMenu.menuMove, V(-3840f, -400f), startMenu.QuitToDesktop);
+        optionsButton = Button("Options", startMenu.menuMove, V(3840f, -200f), () => { startMenu.SetMenuIndex(-2); startMenu.StartCameraTransformCoroutine(1); });
+        quitButton = Button("Quit", startMenu.menuMove, V(3840f, -400f), startMenu.QuitToDesktop);
+        optionsMenu = BuildOptions(startMenu.menuMove, V(7680f, 0f));
         RectTransform playMenu = Rect("Player Select", startMenu.menuMove, Vector2.zero, V(3840f, 2160f));
         startMenu.playMenu = playMenu.gameObject.AddComponent<MovingMenu>();
         startMenu.playMenu.menu = Rect("Player Select Menus", playMenu, Vector2.zero, V(3840f, 2160f));
@@ -159,11 +162,10 @@ public class GameScene
         }
     }
 
-    void BuildOptions()
+    OptionsMenu BuildOptions(Transform parent, Vector2 position)
     {
-        RectTransform canvas = Canvas(Root("Options Canvas"));
-        optionsMenu = canvas.gameObject.AddComponent<OptionsMenu>();
-        OptionsMenu o = optionsMenu;
+        RectTransform canvas = Rect("Options", parent, position, V(3840f, 2160f));
+        OptionsMenu o = canvas.gameObject.AddComponent<OptionsMenu>();
         o.cloudRenderer = clouds;
         o.infoText = Text("Info", canvas, "");
         o.controls = new RectTransform[3];
@@ -198,7 +200,8 @@ public class GameScene
         Button("Default Resolution", canvas, V(750f, -250f), () => { o.SetInfoResolution(); o.SetResolutionToDefault(); });
         Button("Fullscreen", canvas, V(1400f, -400f), () => { o.SetInfoScreenMode(); o.SetFullscreenMode((int)FullScreenMode.FullScreenWindow); });
         Button("Windowed", canvas, V(1400f, -550f), () => { o.SetInfoScreenMode(); o.SetFullscreenMode((int)FullScreenMode.Windowed); });
-        Button("Back", canvas, V(1400f, -700f), () => { canvas.gameObject.SetActive(false); if (startMenu) { startMenu.SetCursorSettings(); menuCursor.Setup(startMenu.canvas); } else if (OptionsMenu.menuPlayerInteract) OptionsMenu.menuPlayerInteract.cursor.Setup(pauseMenu); });
+        Button("Back", canvas, V(1400f, -700f), () => { if (startMenu) { startMenu.SetMenuIndex(-1); startMenu.StartCameraTransformCoroutine(0); startMenu.SetCursorSettings(); } else canvas.gameObject.SetActive(false); });
+        return o;
     }
 
     internal static ProceduralIslands World(GameObject go)
@@ -606,7 +609,7 @@ public class GameScene
         rect.sizeDelta = V(3840f, 2160f);
         rect.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         rect.localScale = Vector3.one * (Screen.height / 2160f);
-        go.AddComponent<Canvas>();
+        go.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
         return rect;
     }
 

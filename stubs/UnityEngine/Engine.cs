@@ -216,9 +216,14 @@ namespace UnityEngine
         }
     }
 
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
     public class Canvas : Behaviour
     {
         public Camera worldCamera;
+
+        // An overlay canvas lies on the screen, whatever its parents (the scene sets the mode; a canvas is world-space till then).
+        public RenderMode renderMode { set => transform.onScreen = value == RenderMode.ScreenSpaceOverlay; }
     }
 
     public static class RectTransformUtility

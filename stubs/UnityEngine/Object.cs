@@ -352,6 +352,10 @@ namespace UnityEngine
         internal Quaternion lr = Quaternion.identity;
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
+        internal bool onScreen;
+
+        // What places this transform in the world: its parent, or nothing for an overlay canvas, which the screen places.
+        Transform Up => onScreen ? null : parentTransform;
 
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = Normalize(value); }
@@ -359,17 +363,17 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => parentTransform == null ? lp : parentTransform.TransformPoint(lp);
-            set => lp = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
+            get => Up == null ? lp : Up.TransformPoint(lp);
+            set => lp = Up == null ? value : Up.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
         {
-            get => parentTransform == null ? lr : parentTransform.rotation * lr;
-            set => lr = Normalize(parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value);
+            get => Up == null ? lr : Up.rotation * lr;
+            set => lr = Normalize(Up == null ? value : Quaternion.Inverse(Up.rotation) * value);
         }
 
-        public Vector3 lossyScale => parentTransform == null ? ls : Vector3.Scale(parentTransform.lossyScale, ls);
+        public Vector3 lossyScale => Up == null ? ls : Vector3.Scale(Up.lossyScale, ls);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
@@ -410,12 +414,12 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 point)
         {
             Vector3 v = lp + lr * Vector3.Scale(ls, point);
-            return parentTransform == null ? v : parentTransform.TransformPoint(v);
+            return Up == null ? v : Up.TransformPoint(v);
         }
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {
-            if (parentTransform != null) point = parentTransform.InverseTransformPoint(point);
+            if (Up != null) point = Up.InverseTransformPoint(point);
             return Divide(Quaternion.Inverse(lr) * (point - lp), ls);
         }
 
@@ -515,6 +519,7 @@ namespace UnityEngine
             t.lp = st.lp;
             t.lr = st.lr;
             t.ls = st.ls;
+            t.onScreen = st.onScreen;
             map[source] = go;
             map[st] = t;
             pairs.Add((st, t));

@@ -61,18 +61,23 @@ public class MenuTests
         Gamepad pad = Host.AddGamepad();
         TestSupport.Tap(Keys.escapeKey);
         Host.RunFrames(60);
-        Assert.Equal(3840f, menu.menuMove.localPosition.x, 1);
+        Assert.Equal(-3840f, menu.menuMove.localPosition.x, 1);
         Near(menu.cameraPositions[0], menu.transform.position);
 
-        Click(scene.optionsButton);
-        Host.RunFrames(70);
-        Assert.Equal(7680f, menu.menuMove.localPosition.x, 1);
-        Near(menu.cameraPositions[1], menu.transform.position);
-
-        TestSupport.Tap(pad.buttonEast);
-        Host.RunFrames(70);
-        Assert.Equal(3840f, menu.menuMove.localPosition.x, 1);
-        Near(menu.cameraPositions[0], menu.transform.position);
+        // The options page, left by the gamepad's East or by Back: the main page and its camera view, and the mouse's cursor reaches Play.
+        foreach (Action leave in new Action[] { () => TestSupport.Tap(pad.buttonEast), () => Click(Find<Button>(scene.optionsMenu, "Back")) })
+        {
+            Click(scene.optionsButton);
+            Host.RunFrames(70);
+            Assert.Equal(-7680f, menu.menuMove.localPosition.x, 1);
+            Near(menu.cameraPositions[1], menu.transform.position);
+            leave();
+            Host.RunFrames(70);
+            Assert.Equal(-3840f, menu.menuMove.localPosition.x, 1);
+            Near(menu.cameraPositions[0], menu.transform.position);
+            TestSupport.Point(scene.menuCursor.transform, scene.playButton.transform.position, scene.menuCursor.sensitivity);
+            Assert.True(scene.playButton.Hovered);
+        }
         Assert.True(Quits(() => Click(scene.quitButton)));
     }
 
@@ -85,11 +90,14 @@ public class MenuTests
         Assert.True(loading && loading.anchoredPosition.y < -100f && loading.anchoredPosition.y > -2060f);
         Host.RunFrames(40);
         Assert.False(loading);
+        // The mouse puts the menu's cursor on Play; the start menu and its cursor go with the game's start, so a left click in the game presses nothing.
+        TestSupport.Point(scene.menuCursor.transform, scene.playButton.transform.position, scene.menuCursor.sensitivity);
         Transform player = scene.StartGame();
+        TestSupport.Tap(Mouse.current.leftButton);
 
         Assert.Equal(new[] { player }, FloatingWorldOrigin.players);
         Assert.True(player.gameObject.activeInHierarchy);
-        Assert.True(scene.startMenu.camera == null);
+        Assert.True(scene.startMenu.camera == null && scene.menuCursor == null);
         PlayerInteract interact = player.GetComponent<PlayerInteract>();
         Assert.Equal(0.7f, interact.cursorSensitivity, 4);
         Assert.Equal(1f, interact.objectRotationSensitivity, 4);
@@ -242,9 +250,10 @@ public class MenuTests
         TestSupport.Tap(Keys.escapeKey);
         Host.RunFrames(120);
         Assert.Equal(3840f, menu.menuMove.localPosition.x, 1);
+        Click(Find<Button>(scene.pauseMenu, "Options"));
         Click(Find<Button>(menu.menuMove, "Resume"));
         Host.RunFrames(120);
-        Assert.False(menu.menu.activeSelf || menu.title.gameObject.activeSelf || scene.pauseMenu.gameObject.activeSelf);
+        Assert.False(menu.menu.activeSelf || menu.title.gameObject.activeSelf || scene.pauseMenu.gameObject.activeSelf || scene.pauseOptions.gameObject.activeInHierarchy);
         Assert.Equal(0, player.playerLook.RotationLockRequests + player.InteractionLockRequests + player.playerLook.ZoomLockRequests);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
 
@@ -323,7 +332,10 @@ public class MenuTests
     public void OptionsReachThePlayerOnClose()
     {
         PlayerInteract player = Play(out GameScene scene);
-        OptionsMenu o = scene.optionsMenu;
+        OptionsMenu o = scene.pauseOptions;
+        // Opened from the pause canvas, the options close with it (here by Escape) and hand their values to the player.
+        TestSupport.Tap(Keys.escapeKey);
+        Click(Find<Button>(scene.pauseMenu, "Options"));
         TestSupport.Slide(o.cursorSensitivitySliders[0], 20f);
         TestSupport.Slide(o.lookSensitivitySliders[0], 50f);
         TestSupport.Slide(o.zoomSensitivitySliders[0], 25f);
@@ -333,21 +345,24 @@ public class MenuTests
         TestSupport.Slide(inner.hueSlider, 1f / 3f);
         TestSupport.Slide(inner, 1f);
         TestSupport.SlideY(inner, 1f);
-        Click(Find<Button>(o, "Back"));
+        TestSupport.Tap(Keys.escapeKey);
 
-        Assert.False(o.gameObject.activeSelf);
+        Assert.False(o.gameObject.activeInHierarchy);
         Assert.Equal(new[] { 1f, 0.25f, 3f, 3f }, new[] { player.cursorSensitivity, player.playerLook.lookSensitivity, player.playerLook.zoomSensitivity, player.objectRotationSensitivity }.Select(v => (float)Math.Round(v, 4)));
         Near(Vector3.one * 2f, player.crosshair.localScale);
         Assert.Equal("RGBA(0.000, 1.000, 0.000, 1.000)", player.crosshair.GetChild(0).GetComponent<RectOutline>().color.ToString());
 
         player.playerLook.lookSensitivity = 0.1f;
         TestSupport.Tap(Keys.escapeKey);
-        Click(Find<Button>(scene.pauseMenu, "Options"));
-        Assert.True(o.gameObject.activeSelf);
+        // The mouse takes the opener's cursor onto the pause canvas's Options: its press opens the options and sets none of them.
+        Host.RunFrames(60);
+        TestSupport.Point(player.cursor.transform, Find<Button>(scene.pauseMenu, "Options").transform.position, player.cursorSensitivity);
+        TestSupport.Tap(Mouse.current.leftButton);
+        Assert.True(o.gameObject.activeInHierarchy);
+        Near(Vector3.one * 2f, o.cursorSizePreviews[0].localScale);
         Assert.Equal(20f, o.lookSensitivitySliders[0].Value, 3);
         Assert.Equal(20f, o.cursorSensitivitySliders[0].Value, 3);
         // The pause menu's opener takes its cursor into the options: pressed at a slider's centre, it sets it to 50.
-        Host.RunFrames(60);
         TestSupport.Point(player.cursor.transform, o.zoomSensitivitySliders[0].transform.position, player.cursorSensitivity);
         TestSupport.Tap(Mouse.current.leftButton);
         Assert.Equal(50f, o.zoomSensitivitySliders[0].Value, 0);
@@ -382,7 +397,7 @@ public class MenuTests
         TestSupport.Slide(outer, 1f);
         TestSupport.SlideY(outer, 0.5f);
         Assert.Equal("RGBA(0.500, 0.000, 0.000, 0.860)", c[1].cursorColorOuter.ToString());
-        Assert.Equal(Vector3.one * 3.5f, o.cursorSizePreviews[1].localScale);
+        Near(Vector3.one * 3.5f, o.cursorSizePreviews[1].localScale);
         Assert.StartsWith("Cursor/Crosshair Color", o.infoText.text);
         Click(o.playerButtons[0]);
         Click(o.playerButtons[0]);
@@ -495,7 +510,7 @@ public class MenuTests
         Assert.True(FloatingWorldOrigin.players[0].GetComponent<PlayerInteract>());
         Host.Release(Mouse.current.leftButton);
         Host.RunFrames(1);
-        Assert.False(scene.playButton.Clicked);
+        Assert.False(scene.playButton);
     }
 
     [Fact]
