@@ -216,13 +216,13 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Canvas : Behaviour
     {
         public Camera worldCamera;
 
-        // An overlay canvas lies on the screen, whatever its parents (the scene sets the mode; a canvas is world-space till then).
+        // An overlay canvas lies on the screen, whatever its parents (the scene sets the mode; a canvas without it is placed by its parents, as a world-space one).
         public RenderMode renderMode { set => transform.onScreen = value == RenderMode.ScreenSpaceOverlay; }
     }
 
