@@ -81,12 +81,15 @@ public class WorldTests
     {
         GameScene scene = GameScene.Build();
         RectTransform loading = scene.startMenu.loadingObject;
+        // The spawn roll takes the first chunk object within its chance: they are sorted by it, whatever their order.
+        scene.world.chunkObjects.Add(new ProceduralIslands.ChunkObject("Nothing", 0f));
         RunUntil(() =>
         {
             bool arrived = Chunks.TryGetValue(Vector2Int.zero, out IChunkObject start) && start is Island;
             Assert.Equal(arrived ? 1f : 0f, Time.timeScale);
             return arrived;
         });
+        Assert.Equal(new[] { 0f, 15f, 30f }, scene.world.chunkObjects.Select(c => c.spawnChance));
         Host.RunFrames(30);
         Assert.True(loading && loading.anchoredPosition.y < -100f);
         Host.RunFrames(40);
@@ -199,6 +202,8 @@ public class WorldTests
         Transform[] trees = Added(() => scene.world.GenerateObjects(island, mesh, scene.world.trees, 1));
         Assert.True(trees.Length > 20 && trees.All(t => t.name.StartsWith("Oak")));
         Assert.Equal(trees.Length, trees.Select(t => t.localPosition).Distinct().Count());
+        scene.world.trees[0].biomes = scene.world.trees[1].biomes;
+        Assert.Empty(Added(() => scene.world.GenerateObjects(island, mesh, scene.world.trees, 1)));
 
         int triangles = island.topMeshData.triangles.Length / 3;
         GameObject oak = scene.world.trees[0].variants[0], stone = Resources.Load<GameObject>("GameObjects/ResourceStone");

@@ -162,6 +162,7 @@ public static class RockGenerator
             vertices[i] = randomPoint;
         }
 
+        UnityEngine.Object.Destroy(mesh);
         mesh = GenerateVoronoiMesh(vertices, Vector3.zero);
 
         return mesh;

@@ -149,6 +149,9 @@ public class RockIsland : IChunkObject
             indices.Remove(random);
         }
 
+        if (proceduralObject == null)
+            return;
+
         int count = UnityEngine.Random.Range(ProceduralIslands.instance.minObjectSubtypes, ProceduralIslands.instance.maxObjectSubtypes);
 
         float abundance = proceduralObject.abundanceCurve.Evaluate(1) * objectAbundanceMultiplier;

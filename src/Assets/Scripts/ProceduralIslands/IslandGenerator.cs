@@ -170,7 +170,7 @@ public static class IslandGenerator
             {
                 Vector3 normal = Vector3.Cross(verticesList[i + 1] - verticesList[i], verticesList[i + 2] - verticesList[i]);
                 normal /= normal.magnitude;
-                steepnessMap[i] = 1 - Vector3.Dot(normal, verticesList[i].normalized);
+                steepnessMap[i] = 1 - Vector3.Dot(normal, Vector3.up);
 
                 if (steepnessMap[i] < minSteepness)
                 {

@@ -116,10 +116,10 @@ public class RockFieldGenerator : MonoBehaviour
 
             Vector3 rockPos = new Vector3()
             {
-                x = UnityEngine.Random.value * (rockField.size.x * 2 - 1) * 
+                x = (UnityEngine.Random.value * 2 - 1) * rockField.size.x * 
                     Mathf.Cos(ringPos),
                 y = UnityEngine.Random.Range(-rockField.size.y, rockField.size.y),
-                z = UnityEngine.Random.value * (rockField.size.z * 2 - 1) *
+                z = (UnityEngine.Random.value * 2 - 1) * rockField.size.z *
                     Mathf.Sin(ringPos)
             };
 

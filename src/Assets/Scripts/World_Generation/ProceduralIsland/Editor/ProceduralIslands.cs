@@ -94,6 +94,7 @@ public class ProceduralIslands : MonoBehaviour {
                 ChunkObject temp = chunkObjects[i];
                 chunkObjects[i] = chunkObjects[i + 1];
                 chunkObjects[i + 1] = temp;
+                i = -1; // Start over until no pair is out of order
             }
         }
     }
@@ -375,6 +376,7 @@ public class ProceduralIslands : MonoBehaviour {
         }
 
         ProceduralObject proceduralObject = GetProceduralObject();
+        if (proceduralObject == null) return;
         int subTypeCount = Random.Range(minObjectSubtypes, maxObjectSubtypes);
         float abundance = proceduralObject.abundanceCurve.Evaluate(Random.value) * objectAbundanceMultiplier;
         
