@@ -175,6 +175,12 @@ public class AirshipTests
         Click();
         Assert.True(engine.heldByPlayer);
         Assert.InRange(TurnUntilClear(research2, Vector3.left, new Vector2(1600f, 0f)), 1, 3);
+        // A round part's face, whose normal is none of the sides, takes it on none.
+        GravityCore round = Part<GravityCore>(1);
+        Object.Destroy(round.GetComponent<Collider>());
+        round.gameObject.AddComponent<SphereCollider>().radius = 0.5f;
+        Assert.False(Preview(round, new Vector3(1f, 1f, 0f).normalized));
+        Assert.True(Preview(research2, Vector3.left));
         Click();
         Host.RunFrames(25);
         Assert.Same(group, engine.AirshipGroup);

@@ -196,7 +196,8 @@ public class ToolTests
     public void ResourceRefusesNothingOrObstructionAndFollowsItsPart()
     {
         Begin();
-        ResearchStation station = Part<ResearchStation>(0f);
+        Extractor extractor = Part<Extractor>(5f);
+        ResearchStation station = extractor.transform.parent.GetComponentInChildren<ResearchStation>();
         Resource stone = Resource.SpawnResource(Resource.Type.Stone);
         stone.transform.position = Ahead(-1f, -0.5f, 2.5f);
         Click(stone.transform.position);
@@ -205,10 +206,17 @@ public class ToolTests
         Assert.Same(stone, player.currentCollectable);
 
         Place(station.transform.position + new Vector3(0.2f, 0.2f, -0.5f));
+        // A tether on the stone takes the stone's body, as the stone takes its part's.
+        Tether tether = extractor.connectionTether;
+        Click(tether.transform.position);
+        Place(stone.transform.position + new Vector3(0f, 0f, -0.2f));
+        Assert.Same(stone.transform, tether.transform.parent);
         Assert.Same(AirshipGroup.CreateGroup(station).rigidbody, stone.Rigidbody);
+        Assert.Same(stone.Rigidbody, tether.Rigidbody);
         Click(station.transform.position + new Vector3(-0.2f, -0.2f, -0.5f));
         OnOrigin(stone);
         Assert.Same(stone.GetComponent<Rigidbody>(), stone.Rigidbody);
+        Assert.Same(stone.Rigidbody, tether.Rigidbody);
         Assert.Equal(stone.mass, stone.Rigidbody.mass);
     }
 

@@ -76,8 +76,8 @@ public class GravityCore : AirshipPart {
         int count = AirshipGroup.parts.Count;
         var group = AirshipGroup;
         for (int i = 0; i < count; i++) {
-            var part = AirshipGroup.parts[0];
-            AirshipGroup.RemovePart(part);
+            var part = group.parts[0];
+            group.RemovePart(part);
             part.transform.SetParent(FloatingWorldOrigin.origin);
             part.Rigidbody = part.transform.gameObject.AddComponent<Rigidbody>();
             if (part is FloatingRigidbody floatingRigidbody) {

@@ -18,7 +18,7 @@ public class Collectable : MonoBehaviour, ICollectable, IVolatileRigidbody, IInt
     public string interactionTextLeft = "Pick Up";
     public string interactionTextRight = " <i>0<#A37DE7>1</color>2</i>";
     public int interactionTextLines = 1;
-    public string interactionTextLeftCollected = "Place\nRotate\nMove\nCrosshair";
+    public string interactionTextLeftCollected = "Place\nRotate\nCrosshair";
     public string interactionTextRightCollected = " <i>0<#A37DE7>1</color>2</i>\n R + <i>012</i>\n <i>01<#A37DE7>2</color></i>";
     public int interactionTextLinesCollected = 3;
 
@@ -407,12 +407,13 @@ public class Collectable : MonoBehaviour, ICollectable, IVolatileRigidbody, IInt
         }
     }
 
-    // The body this object is attached to changed: follow the new one, or fall off with a body of its own.
+    // The body this object is attached to changed: follow the new one, or fall off with a body of its own; what is attached to this object follows.
     public virtual void OnConnectedRigidbodyChanged(Rigidbody newRigidbody)
     {
         if (newRigidbody)
         {
             Rigidbody = newRigidbody;
+            OnRigidbodyChanged?.Invoke(newRigidbody);
             return;
         }
 
@@ -423,6 +424,9 @@ public class Collectable : MonoBehaviour, ICollectable, IVolatileRigidbody, IInt
             body = gameObject.AddComponent<Rigidbody>();
         Rigidbody = body;
         SetRigidbodyValues();
+        windObject.rigidbody = body;
+        windObject.enabled = true;
+        OnRigidbodyChanged?.Invoke(body);
     }
 
     public string GetTitleText()

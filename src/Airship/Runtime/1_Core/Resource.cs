@@ -57,6 +57,7 @@ public class Resource : Collectable
         if (newRigidbody)
         {
             Rigidbody = newRigidbody;
+            OnRigidbodyChanged?.Invoke(newRigidbody);
             return;
         }
 
@@ -69,6 +70,9 @@ public class Resource : Collectable
             Rigidbody = gameObject.AddComponent<Rigidbody>();
         }
         SetRigidbodyValues();
+        windObject.rigidbody = Rigidbody;
+        windObject.enabled = true;
+        OnRigidbodyChanged?.Invoke(Rigidbody);
     }
 
     public override bool Collect(Transform player, PlayerInteract playerInteract)
@@ -120,7 +124,7 @@ public class Resource : Collectable
             Vector3 attachedLocalPosition;
 
             attachedLocalPosition = hitTransform.InverseTransformPoint(attachedPosition);
-            Quaternion localRotation = Quaternion.Inverse(hitTransform.rotation) * (Quaternion.FromToRotation(hitTransform.up, hit.normal) * hitTransform.rotation * player.rotation);
+            Quaternion localRotation = Quaternion.Inverse(hitTransform.rotation) * (Quaternion.FromToRotation(hitTransform.up, hit.normal) * hitTransform.rotation * player.rotation * manualRotation);
 
             Quaternion attachedRotation = hitTransform.rotation * localRotation;
 

@@ -315,7 +315,7 @@ public class AirshipPart : Collectable, IAirshipPart
                 localTargetedObjectHitNormal.x = Mathf.Round(localTargetedObjectHitNormal.x);
                 localTargetedObjectHitNormal.y = Mathf.Round(localTargetedObjectHitNormal.y);
                 localTargetedObjectHitNormal.z = Mathf.Round(localTargetedObjectHitNormal.z);
-                if (ValidSidesContains(targetedAirshipPart.validSides, sideDictionary[localTargetedObjectHitNormal]))
+                if (sideDictionary.TryGetValue(localTargetedObjectHitNormal, out Sides targetedSide) && ValidSidesContains(targetedAirshipPart.validSides, targetedSide))
                 {
                     Vector3 temp = previewRotation * entry.Key + targetedObjectHit.normal;
 					temp.x = Mathf.Round(temp.x);

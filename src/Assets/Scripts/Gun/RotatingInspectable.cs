@@ -33,7 +33,7 @@ public class RotatingInspectable : AirshipPart, IInspectable
         interactionTextLeft = "Pick Up\nMount";
         interactionTextRight = " <i>0<#A37DE7>1</color>2</i>\n E";
 
-        interactionTextLeftCollected = "Place\nRotate\nMove\nCrosshair";
+        interactionTextLeftCollected = "Place\nRotate\nCrosshair";
         interactionTextRightCollected = " <i>0<#A37DE7>1</color>2</i>\n R + <i>012</i>\n <i>01<#A37DE7>2</color></i>";
 
         interactionTextLines = 2;

@@ -84,6 +84,7 @@ public class Tether : Collectable, IRope
         }
 
         AreTetherRigidbodiesDifferent();
+        OnRigidbodyChanged?.Invoke(Rigidbody);
     }
 
     private void AreTetherRigidbodiesDifferent()
