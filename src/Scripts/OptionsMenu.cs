@@ -223,7 +223,7 @@ I think you want fullscreen.";
             playerControls[i].cursorSize = FloatingWorldOrigin.playerInteracts[i].crosshair.localScale.x;
             cursorSizePreviews[i].localScale = Vector3.one * playerControls[i].cursorSize;
             playerControls[i].cursorColorInner = FloatingWorldOrigin.playerInteracts[i].crosshair.GetChild(0).GetComponent<Graphic>().color;
-            playerControls[i].cursorColorOuter = FloatingWorldOrigin.playerInteracts[i].crosshair.GetComponent<Graphic>().color = playerControls[i].cursorColorOuter;
+            playerControls[i].cursorColorOuter = FloatingWorldOrigin.playerInteracts[i].crosshair.GetComponent<Graphic>().color;
            
 
             SetSliders(i);

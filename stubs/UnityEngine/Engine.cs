@@ -159,6 +159,8 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
 
+        public Material[] sharedMaterials => (Material[])slots.Clone();
+
         public Material[] materials
         {
             get => Enumerable.Range(0, slots.Length).Select(Own).ToArray();

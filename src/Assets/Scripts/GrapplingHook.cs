@@ -25,6 +25,7 @@ public class GrapplingHook : MonoBehaviour, IRope
     public float boostCooldownTime;
     public float boostUpForce;
     private float boostCooldownCounter;
+    private System.Action<ICollectable> onCollectableCollected;
 
     public VertletRope GetRope() { return rope; }
 
@@ -43,7 +44,7 @@ public class GrapplingHook : MonoBehaviour, IRope
 
         playerInteract.input.JumpPressed += Boost;
 
-        PlayerInteract.onCollectableCollected += (collectable) =>
+        PlayerInteract.onCollectableCollected += onCollectableCollected = (collectable) =>
         {
             if (hookedObject && collectable == hookedObject.GetComponent<ICollectable>())
             {
@@ -57,6 +58,11 @@ public class GrapplingHook : MonoBehaviour, IRope
         hookedObject = null;
 
         enabled = false;
+    }
+
+    private void OnDestroy()
+    {
+        PlayerInteract.onCollectableCollected -= onCollectableCollected;
     }
 
     public Vector3 HookPosition

@@ -277,7 +277,7 @@ public class PlayerInteract : MonoBehaviour
             interactionInfoDetailOutline.rectTransform.anchorMax = new Vector2(interactionInfoDetailOutline.rectTransform.anchorMax.x, playerLook.camera.rect.y);
 
             // If interactInfo is leaving the viewport on the right, move it left
-            if (infoPosition.x + interactionInfoTitleOutline.rectTransform.rect.width - Screen.width > 0)
+            if (infoPosition.x + interactionInfoTitleOutline.rectTransform.rect.width - ScreenRight > 0)
             {
                 infoPosition -= new Vector2(interactionInfoTitleOutline.rectTransform.rect.width, 0);
             }
@@ -311,7 +311,7 @@ public class PlayerInteract : MonoBehaviour
             infoPosition.y -= ScreenBottom;
 
             // If interactInfo is leaving the viewport on the right, move it left
-            if (infoPosition.x + interactionInfoTitleOutline.rectTransform.rect.width - Screen.width > 0)
+            if (infoPosition.x + interactionInfoTitleOutline.rectTransform.rect.width - ScreenRight > 0)
             {
                 infoPosition -= new Vector2(interactionInfoTitleOutline.rectTransform.rect.width, 0);
             }
@@ -564,7 +564,7 @@ public class PlayerInteract : MonoBehaviour
                 {
                     for (int i = 0; i < focusedAirshipPart.renderers.Length; i++)
                     {
-                        List<Material> materials = focusedAirshipPart.renderers[i].materials.ToList();
+                        List<Material> materials = focusedAirshipPart.renderers[i].sharedMaterials.ToList();
                         materials.RemoveAt(materials.Count - 1);
                         materials.RemoveAt(materials.Count - 1);
                         focusedAirshipPart.renderers[i].materials = materials.ToArray();
@@ -575,7 +575,7 @@ public class PlayerInteract : MonoBehaviour
 
                 for (int i = 0; i < focusedAirshipPart.renderers.Length; i++)
                 {
-                    List<Material> materials = focusedAirshipPart.renderers[i].materials.ToList();
+                    List<Material> materials = focusedAirshipPart.renderers[i].sharedMaterials.ToList();
                     materials.Add(outlineMaskMaterial);
                     materials.Add(outlineFillMaterial);
                     focusedAirshipPart.renderers[i].materials = materials.ToArray();
@@ -588,7 +588,7 @@ public class PlayerInteract : MonoBehaviour
             {
                 for (int i = 0; i < focusedAirshipPart.renderers.Length; i++)
                 {
-                    List<Material> materials = focusedAirshipPart.renderers[i].materials.ToList();
+                    List<Material> materials = focusedAirshipPart.renderers[i].sharedMaterials.ToList();
                     materials.RemoveAt(materials.Count - 1);
                     materials.RemoveAt(materials.Count - 1);
                     focusedAirshipPart.renderers[i].materials = materials.ToArray();
@@ -606,7 +606,7 @@ public class PlayerInteract : MonoBehaviour
         {
             for (int i = 0; i < focusedAirshipPart.renderers.Length; i++)
             {
-                List<Material> materials = focusedAirshipPart.renderers[i].materials.ToList();
+                List<Material> materials = focusedAirshipPart.renderers[i].sharedMaterials.ToList();
                 materials.RemoveAt(materials.Count - 1);
                 materials.RemoveAt(materials.Count - 1);
                 focusedAirshipPart.renderers[i].materials = materials.ToArray();

@@ -126,7 +126,7 @@ public class RotatingInspectable : AirshipPart, IInspectable
             time += resetRotateSpeed * Time.deltaTime;
 
             horizontalRotator.rotation = Quaternion.Lerp(horizontalRotation, transform.rotation * Quaternion.Euler(0, cameraFocus.localEulerAngles.y, 0), Pigeon.EaseFunctions.EaseOutCubic(time));
-            verticalRotator.localRotation = Quaternion.Lerp(verticalRotation, Quaternion.Euler(cameraFocus.localEulerAngles.x, 0, 0), rotateSpeed * Pigeon.EaseFunctions.EaseOutCubic(time));
+            verticalRotator.localRotation = Quaternion.Lerp(verticalRotation, Quaternion.Euler(cameraFocus.localEulerAngles.x, 0, 0), Pigeon.EaseFunctions.EaseOutCubic(time));
 
             yield return null;
         }

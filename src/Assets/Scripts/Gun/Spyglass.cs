@@ -37,7 +37,8 @@ public class Spyglass : RotatingInspectable
             postProcessVolume = FindObjectOfType<Volume>();
         }
         postProcessVolume.profile.TryGet(out vignette);
-        normalVignetteIntensity = vignette.intensity.value;
+        if (fovCoroutine == null)
+            normalVignetteIntensity = vignette.intensity.value;
 
         postProcessVolume.profile.TryGet(out lensDistortion);
 

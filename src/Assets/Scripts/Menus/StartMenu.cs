@@ -96,7 +96,7 @@ public class StartMenu : MonoBehaviour
 
     private void Update()
     {
-        if (Keyboard.current.escapeKey.wasPressedThisFrame || (Gamepad.current != null && Gamepad.current.buttonEast.wasPressedThisFrame))
+        if ((Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame) || (Gamepad.current != null && Gamepad.current.buttonEast.wasPressedThisFrame))
         {
             if (menuIndex == 0 && playMenu.menuIndex == -1) return;
 
@@ -265,6 +265,7 @@ public class StartMenu : MonoBehaviour
             if (FloatingWorldOrigin.players[i] != FloatingWorldOrigin.origin)
             {
                 InputUser.FindUserPairedToDevice(FloatingWorldOrigin.players[i].GetComponent<InputManager>().controls.devices.Value[0])?.UnpairDevicesAndRemoveUser();
+                FloatingWorldOrigin.players[i].GetComponent<InputManager>().controls.Dispose();
                 Destroy(FloatingWorldOrigin.players[i].parent.gameObject);
             }
         }

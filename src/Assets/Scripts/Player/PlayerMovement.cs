@@ -71,7 +71,7 @@ public class PlayerMovement : MonoBehaviour
     void Update()
     {
         // Rotate with velocity
-        var angularVelocityAngleY = LastConnectedRigidbody == null ? 0 : LastConnectedRigidbody.angularVelocity.y * Mathf.Rad2Deg * Time.unscaledDeltaTime;
+        var angularVelocityAngleY = LastConnectedRigidbody == null ? 0 : LastConnectedRigidbody.angularVelocity.y * Mathf.Rad2Deg * Time.deltaTime;
 
         Rigidbody.MoveRotation(
             Quaternion.Euler(0, Mathf.LerpAngle(transform.localEulerAngles.y, targetRotation, rotateSpeed * Time.deltaTime) + angularVelocityAngleY, 0)

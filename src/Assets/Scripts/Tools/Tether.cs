@@ -147,12 +147,12 @@ public class Tether : Collectable, IRope
                         {
                             connectedTether.Rigidbody.AddForceAtPosition((Rigidbody ? -Rigidbody.mass : -1f) * force, connectedTetherPosition + FloatingWorldOrigin.origin.position);
                         }
-                        else if (connectedTether.attachedExtractable && connectedTether.attachedExtractable.enabled)
+                        else if (connectedTether.attachedExtractable)
                         {
                             if (connectedTether.attachedExtractable.enabled)
                                 connectedTether.attachedExtractable.AddForce((Rigidbody ? Rigidbody.mass : 1f));
                             else
-                                Rigidbody = connectedTether.attachedExtractable.rigidbody;
+                                connectedTether.Rigidbody = connectedTether.attachedExtractable.rigidbody;
                         }
                     }
                 }
