@@ -268,7 +268,7 @@ public class GameScene
     {
         GameObject root = Prefab("Prefabs/Player");
         GameObject body = Obj("Player", root.transform, 2);
-        // Held up: the stand-in's physics solves no collisions, so gravity would drop the player through the island (tests turn it on where a job needs it).
+        // Held up: the stand-in's physics solves no collisions, so gravity would drop the player through the island (tests turn it on where a fall is needed).
         body.AddComponent<Rigidbody>().useGravity = false;
         body.AddComponent<BoxCollider>().size = new Vector3(0.8f, 2f, 0.8f);
         body.AddComponent<MeshRenderer>().material = Mat("Player");

@@ -4,7 +4,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// The airship jobs through the example's scene: two part spawners beside the spawned player, device input only.
+// The airships through the example's scene: two part spawners beside the spawned player, device input only.
 public class AirshipTests
 {
     GameScene scene;
@@ -118,7 +118,7 @@ public class AirshipTests
     static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.05f) => Assert.True((expected - actual).magnitude < tolerance, expected + " vs " + actual);
 
     [Fact]
-    public void A1_PartIsPickedUpPreviewedAndPlacedOnAnotherPart()
+    public void PartIsPickedUpPreviewedAndPlacedOnAnotherPart()
     {
         Begin();
         ResearchStation research = Part<ResearchStation>();
@@ -146,7 +146,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A1_ValidSidesRotationObstructionAndDrop()
+    public void ValidSidesRotationObstructionAndDrop()
     {
         Begin();
         ResearchStation research = Part<ResearchStation>(), research2 = Part<ResearchStation>(1);
@@ -199,7 +199,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A2_GroupTakesPartsAndTheirMassAndTellsThemItsBody()
+    public void GroupTakesPartsAndTheirMassAndTellsThemItsBody()
     {
         Begin();
         ResearchStation research = Part<ResearchStation>();
@@ -237,7 +237,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A3_ShipPrefabBuildsAnAirshipFromItsChildParts()
+    public void ShipPrefabBuildsAnAirshipFromItsChildParts()
     {
         Begin();
         GameObject ship = new GameObject("Ship");
@@ -264,7 +264,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A4_EngineTogglesSpinsAndPushesItsAirshipOrItsOwnBody()
+    public void EngineTogglesSpinsAndPushesItsAirshipOrItsOwnBody()
     {
         Begin();
         Engine engine = Part<Engine>(), lone = Part<Engine>(1);
@@ -298,7 +298,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A5_HorizontalRotatorTurnsWhatIsPlacedOnIt()
+    public void HorizontalRotatorTurnsWhatIsPlacedOnIt()
     {
         Begin();
         HorizontalRotator rotator = Part<HorizontalRotator>();
@@ -362,7 +362,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A6_SecondGravityCoreOverloadsTheAirshipWhichBreaksApart()
+    public void SecondGravityCoreOverloadsTheAirshipWhichBreaksApart()
     {
         Begin();
         GravityCore core = Part<GravityCore>(), core2 = Part<GravityCore>(1);
@@ -394,7 +394,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A6_CollectingACoreStopsTheOverloadAndTheLastOneGivesGravityBack()
+    public void CollectingACoreStopsTheOverloadAndTheLastOneGivesGravityBack()
     {
         Begin();
         GravityCore core = Part<GravityCore>(), core2 = Part<GravityCore>(1);
@@ -412,7 +412,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A7_RespawnStationBecomesThePlayersActiveStationAndSpins()
+    public void RespawnStationBecomesThePlayersActiveStationAndSpins()
     {
         Begin();
         RespawnStation first = Part<RespawnStation>(), second = Part<RespawnStation>(1);
@@ -435,7 +435,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A8_ResearchStationIsPlacedOnTheGroundAndPickedUpAgain()
+    public void ResearchStationIsPlacedOnTheGroundAndPickedUpAgain()
     {
         Begin();
         ResearchStation research = Part<ResearchStation>();
@@ -459,7 +459,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A9_PlatformBalloonFloatsOnItsRopeOverABodyAndEasesOntoTheGround()
+    public void PlatformBalloonFloatsOnItsRopeOverABodyAndEasesOntoTheGround()
     {
         Begin();
         ResearchStation research = Part<ResearchStation>();
@@ -492,7 +492,7 @@ public class AirshipTests
     }
 
     [Fact]
-    public void A10_FloatingRockHandsItsBodyMassAndDragToTheAirshipBuiltOnIt()
+    public void FloatingRockHandsItsBodyMassAndDragToTheAirshipBuiltOnIt()
     {
         Begin();
         Random.InitState(7);

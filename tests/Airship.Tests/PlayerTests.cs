@@ -87,7 +87,7 @@ public class PlayerTests
     static void Click(Transform root, string button) => Host.SendPointerEvent(root.GetComponentsInChildren<Button>(true).First(b => b.name == button).gameObject, PointerEventType.Down);
 
     [Fact]
-    public void P1_WalksAlongTheCameraYawAndSprints()
+    public void WalksAlongTheCameraYawAndSprints()
     {
         Start();
         Nudge(Pointer.delta, new Vector2(90f / look.lookSensitivity, 0f));
@@ -108,7 +108,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P1_JumpsOnlyGroundedAndUnlocked_RidesAMovingBody()
+    public void JumpsOnlyGroundedAndUnlocked_RidesAMovingBody()
     {
         Start();
         movement.Rigidbody.useGravity = true;
@@ -144,7 +144,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P2_MouseOrbitsWheelZoomsMiddleMouseResets()
+    public void MouseOrbitsWheelZoomsMiddleMouseResets()
     {
         Start();
         Assert.Equal(6f, look.distance, 1);
@@ -169,7 +169,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P2_ObstructionPullsTheCameraIn_LocksStopRotationAndZoom()
+    public void ObstructionPullsTheCameraIn_LocksStopRotationAndZoom()
     {
         Start();
         GameObject wall = Box(at + new Vector3(0f, 0f, -4f), new Vector3(4f, 4f, 0.2f));
@@ -195,7 +195,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P3_LeftMouseCollectsAPartAndPlacesItWhereTheCrosshairPoints()
+    public void LeftMouseCollectsAPartAndPlacesItWhereTheCrosshairPoints()
     {
         Start();
         ResearchStation part = Part<ResearchStation>(0f);
@@ -221,7 +221,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P3_DropInteractInspectCrosshairHintAndOutline()
+    public void DropInteractInspectCrosshairHintAndOutline()
     {
         Start();
         Tap(Pointer.leftButton);
@@ -280,7 +280,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P4_MenuKeyTogglesThePauseCanvasAndLocksThePlayer()
+    public void MenuKeyTogglesThePauseCanvasAndLocksThePlayer()
     {
         Start();
         Tap(Keys.escapeKey);
@@ -303,7 +303,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P5_FallingBelowDeathHeightKillsAndRespawnAtStartPutsItBack()
+    public void FallingBelowDeathHeightKillsAndRespawnAtStartPutsItBack()
     {
         Start(false);
         PlayerDeath death = player.GetComponent<PlayerDeath>();
@@ -342,7 +342,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P5_DeathFromTheMenuAndRespawnAtTheActiveStation()
+    public void DeathFromTheMenuAndRespawnAtTheActiveStation()
     {
         Start();
         PlayerDeath death = player.GetComponent<PlayerDeath>();
@@ -368,7 +368,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P6_GrappleHooksWhatTheCrosshairHitsAndPullsThePlayer()
+    public void GrappleHooksWhatTheCrosshairHitsAndPullsThePlayer()
     {
         Start();
         GameObject pillar = Box(at + new Vector3(0f, 0f, 8f), new Vector3(1f, 6f, 1f));
@@ -398,7 +398,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P6_LengthLimitsBoostHookedBodiesAndExtractables()
+    public void LengthLimitsBoostHookedBodiesAndExtractables()
     {
         Start();
         Tap(Keys.fKey);
@@ -453,7 +453,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P7_RotateCollectableTurnsIn90DegreeStepsWhileTheSecondaryActionIsHeld()
+    public void RotateCollectableTurnsIn90DegreeStepsWhileTheSecondaryActionIsHeld()
     {
         Start();
         GameObject item = new GameObject("Item");
@@ -484,7 +484,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P8_MovingPlatformMovesBackAndForthAlongItsCurveAndTurns()
+    public void MovingPlatformMovesBackAndForthAlongItsCurveAndTurns()
     {
         Start();
         GameObject deck = Box(at + new Vector3(0f, -1.5f, 20f), new Vector3(4f, 1f, 4f));
@@ -511,7 +511,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void P9_EnteringTheTriggerLoadsItsScene()
+    public void EnteringTheTriggerLoadsItsScene()
     {
         Start();
         GameObject zone = Box(at + new Vector3(0f, 0f, 4f), new Vector3(2f, 3f, 2f));

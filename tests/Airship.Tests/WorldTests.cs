@@ -77,7 +77,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W1_StartIslandEndsLoading_ChunksFollowPlayer()
+    public void StartIslandEndsLoading_ChunksFollowPlayer()
     {
         GameScene scene = GameScene.Build();
         RectTransform loading = scene.startMenu.loadingObject;
@@ -127,7 +127,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W2_ChunkGetsIsland_RimDown_MirroredBottom()
+    public void ChunkGetsIsland_RimDown_MirroredBottom()
     {
         GameScene scene = GameScene.Build();
         Transform player = StartNarrow(scene, 0f, 0f);
@@ -165,7 +165,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W3_IslandDecoratedOnItsSurface_DistinctTriangles_Density()
+    public void IslandDecoratedOnItsSurface_DistinctTriangles_Density()
     {
         GameScene scene = GameScene.Build();
         scene.StartGame();
@@ -215,7 +215,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W4_RockIslandsFlatConvexPlacedDecorated()
+    public void RockIslandsFlatConvexPlacedDecorated()
     {
         GameScene scene = GameScene.Build();
         Transform player = StartNarrow(scene, 100f, 0f);
@@ -240,7 +240,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W5_RockFieldsOneAtATime_FloatingStoneRocks()
+    public void RockFieldsOneAtATime_FloatingStoneRocks()
     {
         GameScene scene = GameScene.Build();
         Transform player = StartNarrow(scene, 0f, 100f);
@@ -277,7 +277,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W6_RocksAndHullsClosedConvexOfTheirSize()
+    public void RocksAndHullsClosedConvexOfTheirSize()
     {
         GameScene.Build();
         foreach ((int seed, Vector3 size, float jitter) in new[] { (1, Vector3.one, 0.4f), (2, new Vector3(3f, 1f, 2f), 0.1f), (3, Vector3.one * 5f, 0.3f) })
@@ -295,7 +295,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W7_CleanupDropsFallenAndFar_KeepsNearAndStationShips()
+    public void CleanupDropsFallenAndFar_KeepsNearAndStationShips()
     {
         GameScene scene = GameScene.Build();
         Transform player = scene.StartGame(), view = player.GetComponent<PlayerInteract>().cameraTransform;
@@ -338,7 +338,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W8_ToolGeneratesOnClick_ReplacesIsland()
+    public void ToolGeneratesOnClick_ReplacesIsland()
     {
         IslandToolScene scene = IslandToolScene.Build();
         SingleIslandGenerator g = scene.generator;
@@ -366,7 +366,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W8_ToolOrbitsZoomsTogglesUi_RandomsInRange()
+    public void ToolOrbitsZoomsTogglesUi_RandomsInRange()
     {
         IslandToolScene scene = IslandToolScene.Build();
         SingleIslandGenerator g = scene.generator;
@@ -414,7 +414,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W9_DebugDataCopiesSettings_SaveSeedAppends()
+    public void DebugDataCopiesSettings_SaveSeedAppends()
     {
         IslandToolScene scene = IslandToolScene.Build();
         Host.RunFrames(1);
