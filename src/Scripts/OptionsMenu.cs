@@ -276,10 +276,10 @@ I think you want fullscreen.";
 
     private void SetSliders(int player)
     {
-        cursorSensitivitySliders[player].Value = Mathf.InverseLerp(0f, 5f, playerControls[player].cursorSensitivity) * 100;
-        lookSensitivitySliders[player].Value = Mathf.InverseLerp(0f, 0.5f, playerControls[player].lookSensitivity) * 100;
-        zoomSensitivitySliders[player].Value = Mathf.InverseLerp(0f, 12f, playerControls[player].zoomSensitivity) * 100;
-        objectRotationSensitivitySliders[player].Value = Mathf.InverseLerp(0f, 3f, playerControls[player].objectRotationSensitivity) * 100;
+        cursorSensitivitySliders[player].Value = Mathf.InverseLerp(0f, PlayerControls.cursorMax, playerControls[player].cursorSensitivity) * 100;
+        lookSensitivitySliders[player].Value = Mathf.InverseLerp(0f, PlayerControls.lookMax, playerControls[player].lookSensitivity) * 100;
+        zoomSensitivitySliders[player].Value = Mathf.InverseLerp(0f, PlayerControls.zoomMax, playerControls[player].zoomSensitivity) * 100;
+        objectRotationSensitivitySliders[player].Value = Mathf.InverseLerp(0f, PlayerControls.objectRotationMax, playerControls[player].objectRotationSensitivity) * 100;
     }
 
     public void SetResolutionWidth(int width)

@@ -114,7 +114,7 @@ public class PlayerLook : MonoBehaviour
 
             if (playerMovement.LastConnectedRigidbody)
             {
-                x += playerMovement.LastConnectedRigidbody.angularVelocity.y * 57.29578f * Time.deltaTime;
+                x += playerMovement.LastConnectedRigidbody.angularVelocity.y * Mathf.Rad2Deg * Time.deltaTime;
             }
 
             if (y > maxYAngle)

@@ -76,7 +76,7 @@ public class RockFieldGenerator : MonoBehaviour
         rockField.height = ProceduralIslands.RandomHeight;
 
         rockField.gameObject.transform.parent = FloatingWorldOrigin.origin;
-        rockField.gameObject.transform.localPosition = new Vector3(coordinate.x * 500 + 250, yPositionCurve.Evaluate(UnityEngine.Random.value) * heightRange + ProceduralIslands.minHeight, coordinate.y * 500 + 250);
+        rockField.gameObject.transform.localPosition = new Vector3(coordinate.x * ProceduralIslands.chunkSize + 250, yPositionCurve.Evaluate(UnityEngine.Random.value) * heightRange + ProceduralIslands.minHeight, coordinate.y * ProceduralIslands.chunkSize + 250);
         rockField.Coordinate = coordinate;
 
         yield return null;
@@ -130,7 +130,7 @@ public class RockFieldGenerator : MonoBehaviour
 
             rock.AddComponent<MeshFilter>().mesh = RockGenerator.GenerateRock(
                 rockField.seed + i,
-                20,
+                RockGenerator.defaultVerticesPerMeter,
                 size,
                 UnityEngine.Random.Range(minJitter, maxJitter),
                 false,
@@ -166,7 +166,7 @@ public class RockFieldGenerator : MonoBehaviour
             floatingRigidbody.SetRigidbodyValues();
 
             floatingRigidbody.Rigidbody.useGravity = false;
-            floatingRigidbody.mass = Mathf.RoundToInt(size.magnitude * 2.5f);
+            floatingRigidbody.mass = Mathf.RoundToInt(size.magnitude * RockGenerator.massPerMeter);
             floatingRigidbody.Rigidbody.mass = floatingRigidbody.mass;
             floatingRigidbody.Rigidbody.drag = rockLinearDrag;
             floatingRigidbody.drag = rockLinearDrag;

@@ -84,7 +84,7 @@ public class SingleIslandGenerator : MonoBehaviour
         }
     }
 
-    public int vertexDensity = 15;
+    public int vertexDensity = Island.verticesPerMeter;
     void OnValidate()
     {
         islandSettings.vertices = Mathf.RoundToInt(islandSettings.size.magnitude * vertexDensity);
