@@ -75,10 +75,8 @@ public class MenuController : MonoBehaviour
             if (time > 1)
                 time = 1;
 
-            float easedTime = time;
-
-            rect.y = Mathf.Lerp(originalRect.y, targetRect.y, easedTime);
-            rect.height = Mathf.Lerp(originalRect.height, targetRect.height, easedTime);
+            rect.y = Mathf.Lerp(originalRect.y, targetRect.y, time);
+            rect.height = Mathf.Lerp(originalRect.height, targetRect.height, time);
 
             FloatingWorldOrigin.playerInteracts[0].playerLook.camera.rect = rect;
         }

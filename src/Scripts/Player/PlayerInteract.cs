@@ -437,7 +437,7 @@ public class PlayerInteract : MonoBehaviour
         {
             currentCollectable = collectable;
 
-            onCollectableCollected?.Invoke(currentCollectable as ICollectable);
+            onCollectableCollected?.Invoke(currentCollectable);
 
             if (collectable is IInteractInfo interactInfo)
             {

@@ -90,9 +90,9 @@ public class PlatformBalloon : Collectable
                 return true;
             }
 
-            Quaternion rhs = Quaternion.FromToRotation(attachedObject.up, hit.normal) * attachedObject.rotation * player.rotation;
-            rhs *= manualRotation;
-            placeCoroutine = PlacePart(hit.point + hit.normal * YHalfExtent - FloatingWorldOrigin.origin.position, rhs);
+            Quaternion rotation = Quaternion.FromToRotation(attachedObject.up, hit.normal) * attachedObject.rotation * player.rotation;
+            rotation *= manualRotation;
+            placeCoroutine = PlacePart(hit.point + hit.normal * YHalfExtent - FloatingWorldOrigin.origin.position, rotation);
             StartCoroutine(placeCoroutine);
             heldByPlayer = false;
             Disable();

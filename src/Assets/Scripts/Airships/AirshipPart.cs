@@ -299,8 +299,7 @@ public class AirshipPart : Collectable, IAirshipPart
 
     public override bool Obstructed(Vector3 position, Quaternion rotation)
     {
-        bool obstructed = Physics.CheckBox(position, Vector3.one * 0.35f, rotation);
-        return obstructed;
+        return Physics.CheckBox(position, Vector3.one * 0.35f, rotation);
     }
 
     public bool ConnectedToTarget()

@@ -29,7 +29,7 @@ public class Tether : Collectable, IRope
     {
         if (hostTether)
         {
-            rope.Setup((float)rope.maxLength);
+            rope.Setup(rope.maxLength);
         }
     }
 
@@ -61,7 +61,7 @@ public class Tether : Collectable, IRope
         base.Awake();
         if (hostTether)
         {
-            rope.Setup((float)rope.maxLength);
+            rope.Setup(rope.maxLength);
         }
 
         connectedToDifferentObjects = true;
@@ -121,7 +121,7 @@ public class Tether : Collectable, IRope
 
                 if (Vector3.Distance(futureAttachPosition, connectedTetherPosition) > rope.maxLength)
                 {
-                    Vector3 force = (((futureAttachPosition - connectedTetherPosition).normalized * (float)rope.maxLength + connectedTetherPosition) - attachPosition - velocity) / Time.fixedDeltaTime;
+                    Vector3 force = (((futureAttachPosition - connectedTetherPosition).normalized * rope.maxLength + connectedTetherPosition) - attachPosition - velocity) / Time.fixedDeltaTime;
 
                     if (Rigidbody)
                     {
@@ -174,8 +174,8 @@ public class Tether : Collectable, IRope
         {
             Vector3 hingePosition = usePlayerAsConnectedBody ? transform.position : previewPosition + FloatingWorldOrigin.origin.position;
 
-            Vector2 anchorPoint = (Vector2)playerInteract.playerLook.camera.WorldToScreenPoint(hingePosition);
-            Vector2 otherAnchorPoint = (Vector2)playerInteract.playerLook.camera.WorldToScreenPoint(connectedTether.transform.position);
+            Vector2 anchorPoint = playerInteract.playerLook.camera.WorldToScreenPoint(hingePosition);
+            Vector2 otherAnchorPoint = playerInteract.playerLook.camera.WorldToScreenPoint(connectedTether.transform.position);
 
             playerInteract.lineRect.rectTransform.sizeDelta = new Vector2((otherAnchorPoint - anchorPoint).magnitude, playerInteract.lineRect.rectTransform.sizeDelta.y);
             playerInteract.lineRect.rectTransform.anchoredPosition = (otherAnchorPoint + anchorPoint) * 0.5f;
